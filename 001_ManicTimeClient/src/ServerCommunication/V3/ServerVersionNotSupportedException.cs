@@ -1,0 +1,30 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace ManicTime.Client.ServerCommunication.V3
+{
+    [Serializable]
+    public class ServerVersionNotSupportedException : Exception
+    {
+        /// <summary>
+        /// Lowest server version the thrower reports as supported; null if none was given.
+        /// </summary>
+        public Version MinSupportedVersion { get; }
+
+        public ServerVersionNotSupportedException(string message, Version minSupportedVersion)
+            : this(message, minSupportedVersion, null)
+        {
+        }
+
+        public ServerVersionNotSupportedException(string message, Version minSupportedVersion, Exception inner)
+            : base(message, inner)
+        {
+            MinSupportedVersion = minSupportedVersion;
+        }
+
+        protected ServerVersionNotSupportedException(SerializationInfo info, StreamingContext context)
+            : base(info, context)
+        {
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace ManicTime.Client.Storage.ServerCommunication
+{
+    public enum HttpAuthenticationStatus
+    {
+        Success,
+
+        InvalidCredentials,
+
+        UnsupportedAuthenticationMethod
+    }
+}

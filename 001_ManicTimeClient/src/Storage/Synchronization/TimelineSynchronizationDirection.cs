@@ -1,0 +1,9 @@
+namespace ManicTime.Client.Storage.Synchronization
+{
+    public enum TimelineSynchronizationDirection
+    {
+        Both,
+
+        LocalToRemote
+    }
+}

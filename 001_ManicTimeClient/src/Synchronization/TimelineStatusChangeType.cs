@@ -1,0 +1,11 @@
+namespace ManicTime.Client.Synchronization
+{
+    public enum TimelineStatusChangeType
+    {
+        Started,
+
+        Completed,
+
+        ErrorOccured
+    }
+}

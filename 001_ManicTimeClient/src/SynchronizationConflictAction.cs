@@ -1,0 +1,9 @@
+namespace ManicTime.Client
+{
+    public enum SynchronizationConflictAction
+    {
+        Republish,
+
+        Merge
+    }
+}

@@ -1,0 +1,13 @@
+namespace ManicTime.Client.TagCombinations.ServerTagCombinations
+{
+    public enum ServerTagCombinationListSynchronizationStatusChangeType
+    {
+        Started,
+
+        Completed,
+
+        Canceled,
+
+        ErrorOccured,
+    }
+}

@@ -1,0 +1,19 @@
+using Shared.Storage.Timelines.ChangeLogs;
+
+namespace ManicTime.Client
+{
+	/// <summary>
+	/// Pairs the timeline state with the batch of changes read at the same time.
+	/// </summary>
+	public class TimelineSynchroniationChanges
+	{
+		public TimelineSynchronizationState TimelineSynchronizationState { get; }
+		public Change[] Changes { get; }
+
+		public TimelineSynchroniationChanges(TimelineSynchronizationState timelineSynchronizationState, Change[] changes)
+		{
+			TimelineSynchronizationState = timelineSynchronizationState;
+			Changes = changes;
+		}
+	}
+}

@@ -1,0 +1,11 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting.LocalStoreLogging
+{
+    /// <summary>
+    /// Empty marker entry written when a flush ends.
+    /// </summary>
+    public class FlushEnded
+    {
+    }
+}
