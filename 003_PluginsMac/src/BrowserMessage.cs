@@ -1,10 +1,8 @@
 using System;
-using Finkit.ManicTime.Shared;
-using Finkit.ManicTime.Shared.DocumentTracking;
-using Finkit.ManicTime.Shared.EventStores;
-using Finkit.ManicTime.Shared.ExtensionMethods;
-using Finkit.ManicTime.Shared.Logging;
-using Finkit.ManicTime.Shared.StartupServices;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.DocumentTracking;
+using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.StartupServices;
 using Newtonsoft.Json;
 using WebSocketSharp;
 using WebSocketSharp.Server;

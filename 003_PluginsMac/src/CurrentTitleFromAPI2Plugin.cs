@@ -1,6 +1,6 @@
 using System;
 using CoreFoundation;
-using Finkit.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Logging;
 using Foundation;
 using ObjCRuntime;
 

@@ -2,8 +2,8 @@ using System;
 using Foundation;
 using CoreFoundation;
 using ObjCRuntime;
-using Finkit.ManicTime.Shared;
-using Finkit.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.Logging;
 
 namespace Plugins.Mac
 {

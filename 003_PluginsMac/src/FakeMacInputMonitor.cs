@@ -1,5 +1,5 @@
 using ManicTime.Client.Tracker.EventTracking.Publishers.ComputerUsageTracking.InactivityTracking;
-using Finkit.ManicTime.Shared;
+using Oblatix.ManicTime.Shared;
 
 namespace Plugins.Mac
 {

@@ -2,7 +2,7 @@ using System;
 using Foundation;
 using AppKit;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ComputerUsageTracking;
-using Finkit.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Logging;
 
 namespace Plugins.Mac
 {

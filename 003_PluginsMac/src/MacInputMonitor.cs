@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ComputerUsageTracking.InactivityTracking;
-using Finkit.ManicTime.Shared;
+using Oblatix.ManicTime.Shared;
 using static Plugins.Mac.FoundationFunctions;
 
 namespace Plugins.Mac

@@ -1,5 +1,5 @@
 using Autofac;
-using Finkit.ManicTime.Shared.StartupServices;
+using Oblatix.ManicTime.Shared.StartupServices;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ComputerUsageTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ComputerUsageTracking.InactivityTracking;

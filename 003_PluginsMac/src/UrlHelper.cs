@@ -1,6 +1,5 @@
 using System;
-using Finkit.ManicTime.Shared.Extensions;
-using Finkit.ManicTime.Shared.DocumentTracking;
+using Oblatix.ManicTime.Shared.DocumentTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 
 namespace Plugins.Mac

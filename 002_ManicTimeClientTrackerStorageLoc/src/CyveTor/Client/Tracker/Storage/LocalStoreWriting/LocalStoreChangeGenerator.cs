@@ -1,10 +1,10 @@
-using Oblatix.CyveTor.Shared;
-using Oblatix.CyveTor.Shared.DocumentTracking;
-using Oblatix.CyveTor.Shared.Helpers;
-using CyveTor.Client.DocumentTracking;
-using CyveTor.Client.Tracker.Storage.Sp.LocalStoreWriting;
-using CyveTor.Client.Tracker.TimelineCommandGenerators.Commands;
-using CyveTor.Storage;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.DocumentTracking;
+using Oblatix.ManicTime.Shared.Helpers;
+using ManicTime.Client.DocumentTracking;
+using ManicTime.Client.Tracker.Storage.Sp.LocalStoreWriting;
+using ManicTime.Client.Tracker.TimelineCommandGenerators.Commands;
+using ManicTime.Storage;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs;
 using Shared.Storage.Timelines.ChangeLogs.Schema;
@@ -14,7 +14,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace CyveTor.Client.Tracker.Storage.LocalStoreWriting
+namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
 {
     public class LocalStoreChangeGenerator
     {

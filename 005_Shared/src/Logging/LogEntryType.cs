@@ -1,0 +1,10 @@
+namespace Oblatix.ManicTime.Shared.Logging
+{
+    public enum LogEntryType
+    {
+        Debug,
+        Info,
+        Warning,
+        Error
+    }
+}

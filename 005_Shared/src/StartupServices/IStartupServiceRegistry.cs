@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Shared.StartupServices
+{
+    public interface IStartupServiceRegistry
+    {
+        IStartupServiceRegistry Add<T>() where T : IStartupService;
+    }
+}

@@ -1,0 +1,24 @@
+using System;
+using System.Reflection;
+
+namespace Oblatix.ManicTime.Shared.SystemInformation
+{
+    /// <summary>
+    /// The running application's name and version, from the entry assembly.
+    /// </summary>
+    public class SystemInfo
+    {
+        private SystemInfo()
+        {
+            var entryAssembly = Assembly.GetEntryAssembly()?.GetName();
+            ApplicationName = entryAssembly?.Name ?? "Tracker";
+            ApplicationVersion = entryAssembly?.Version ?? new Version(0, 0, 0, 0);
+        }
+
+        public static SystemInfo Current { get; } = new SystemInfo();
+
+        public string ApplicationName { get; }
+
+        public Version ApplicationVersion { get; }
+    }
+}
