@@ -9,6 +9,7 @@ using Shared.Storage.Databases.Sql;
 using Shared.Storage.DatabaseInitialization.Sql;
 using Shared.Storage.SQLite.DatabaseInitialization;
 using Shared.Storage.SQLite.DatabaseRegistry;
+using Shared.Storage.SQLite.DocumentDb;
 
 namespace Shared.Storage.SQLite
 {
@@ -49,6 +50,8 @@ namespace Shared.Storage.SQLite
                 builder.RegisterType<SQLiteDatabaseProvider>().SingleInstance();
                 builder.RegisterType<SQLiteDatabaseUpdateProviderFactory>().SingleInstance();
                 builder.RegisterType<SQLiteDatabaseRegistryTableProvider>().SingleInstance();
+                builder.RegisterType<SQLiteDocumentDatabaseProvider>().SingleInstance();
+                builder.RegisterType<SQLiteSequence>().SingleInstance();
             }
         }
 

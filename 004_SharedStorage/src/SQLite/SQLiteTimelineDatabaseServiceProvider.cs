@@ -1,4 +1,5 @@
 using System;
+using System.Reactive.Subjects;
 using Autofac;
 using Shared.Storage.DatabaseInitialization.Sql;
 using Shared.Storage.Databases;
@@ -8,6 +9,8 @@ using Shared.Storage.DocumentDb;
 using Shared.Storage.SQLite.DocumentDb;
 using Shared.Storage.SQLite.Timelines;
 using Shared.Storage.Timelines;
+using Shared.Storage.Timelines.Caching;
+using Shared.Storage.Timelines.Diagnostics;
 
 namespace Shared.Storage.SQLite
 {
@@ -25,6 +28,14 @@ namespace Shared.Storage.SQLite
             // resolve the concrete type.
             builder.RegisterType<SQLiteTimelineDatabaseProvider>().As<ISqlTimelineDatabaseProvider>().AsSelf().SingleInstance();
             builder.RegisterType<ChangeLogCache>().SingleInstance();
+            builder.RegisterType<TimestampedDocumentWithAgeCache<Timeline>>().SingleInstance();
+            builder.RegisterType<Subject<TimelineSavedEvent>>().As<IObservable<TimelineSavedEvent>>().As<IObserver<TimelineSavedEvent>>().SingleInstance();
+            builder.RegisterType<TimelineService>().As<ITimelineService>().SingleInstance();
+            builder.RegisterType<TimelineLockService>().SingleInstance();
+            builder.RegisterType<TimelineCache>().As<ITimelineCache>().SingleInstance();
+            builder.RegisterType<TimelineEnvironmentDatabase>().SingleInstance();
+            builder.Register(c => new TimelineIndexService(c.Resolve<SQLiteDatabaseProvider>(), c.Resolve<ISqlTimelineDatabaseProvider>().ConnectionString))
+                .As<ITimelineIndexService>().SingleInstance();
 
             // Each resolution builds a fresh SqlDocumentDatabase, while the sequence and caches
             // come from the container.

@@ -1,0 +1,11 @@
+namespace Shared.Storage.Timelines.ChangeLogs
+{
+    public enum ChangeType
+    {
+        Create,
+
+        Update,
+
+        Delete
+    }
+}
