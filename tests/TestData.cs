@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
 using System.Threading;
 using Autofac;
 using Newtonsoft.Json.Linq;
@@ -49,6 +52,16 @@ namespace Tests
             }
 
             return container;
+        }
+
+        /// <summary>
+        /// Starts the sync server stand-in on a free loopback port.
+        /// </summary>
+        public static async Task<(WebApplication Server, string Url)> StartSyncServerAsync(params string[] args)
+        {
+            var server = SyncServer.Program.Build(new[] { "--urls", "http://127.0.0.1:0" }.Concat(args).ToArray());
+            await server.StartAsync();
+            return (server, server.Urls.Single());
         }
 
         public void Dispose()

@@ -9,7 +9,6 @@ using Oblatix.ManicTime.Shared;
 using ManicTime.Client.ServerCommunication;
 using ManicTime.Client.ServerCommunication.V3.Resources;
 using ManicTime.Storage;
-using Shared.Storage.Synchronization;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs;
 using Shared.Storage.Timelines.ChangeLogs.Schema;

@@ -6,8 +6,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Client.Entities.Resources;
-using Oblatix.ManicTime.Client.Entities.Servers;
 using Oblatix.ManicTime.Client.Servers;
 using Oblatix.ManicTime.Common;
 using Oblatix.ManicTime.Common.Servers.Web;
@@ -18,9 +16,7 @@ using Oblatix.ManicTime.Shared.Logging;
 using ManicTime.Client.ServerCommunication.Exceptions;
 using ManicTime.Client.ServerCommunication.V2.Resources;
 using ManicTime.Client.ServerCommunication.V3.Resources;
-using Shared.Storage.ServerCommunication.V3.Resources;
 using ManicTime.Client.Storage.ServerCommunication;
-using ManicTime.Client.Storage.ServerCommunication.Exceptions;
 using ManicTime.Client.Storage.ServerCommunication.V3.Resources;
 using Shared.Storage.Timelines.ChangeLogs.Schema;
 

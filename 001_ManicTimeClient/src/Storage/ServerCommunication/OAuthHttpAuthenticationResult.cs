@@ -7,6 +7,11 @@ namespace ManicTime.Client.Storage.ServerCommunication
     {
         public string AccessToken { get; }
 
+        public OAuthHttpAuthenticationResult(HttpAuthenticationStatus status, string supportedAuthenticationMethod)
+            : this(status, supportedAuthenticationMethod, null)
+        {
+        }
+
         public OAuthHttpAuthenticationResult(HttpAuthenticationStatus status, string supportedAuthenticationMethod, string accessToken)
             : base(status, supportedAuthenticationMethod)
         {

@@ -4,6 +4,8 @@ namespace ManicTime.Client.Storage.Synchronization
     {
         Both,
 
-        LocalToRemote
+        LocalToRemote,
+
+        RemoteToLocal
     }
 }

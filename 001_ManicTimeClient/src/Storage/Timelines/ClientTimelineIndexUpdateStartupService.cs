@@ -20,7 +20,7 @@ namespace ManicTime.Client.Storage.Timelines
         public Task<StartupServiceStartResult> StartAsync(CancellationToken cancellationToken)
         {
             _clientTimelineIndexUpdateService.Start();
-            return Task.FromResult(StartupServiceStartResult.StartupServiceStarted);
+            return Task.FromResult(StartupServiceStartResult.Started);
         }
 
         /// <summary>

@@ -1,0 +1,11 @@
+namespace ManicTime.Client.ServerCommunication
+{
+    public class NoCredentials : IServerHttpCredentials
+    {
+        public static NoCredentials Value { get; } = new NoCredentials();
+
+        private NoCredentials()
+        {
+        }
+    }
+}

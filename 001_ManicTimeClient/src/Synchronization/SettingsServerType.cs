@@ -1,0 +1,9 @@
+namespace ManicTime.Client.Synchronization
+{
+    public enum SettingsServerType
+    {
+        Home,
+
+        ManicTimeServer
+    }
+}
