@@ -6,11 +6,20 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using System.Threading;
 using Autofac;
+using ManicTime.Client.Licensing;
+using ManicTime.Client.ServerCommunication;
+using ManicTime.Client.Storage;
+using ManicTime.Client.Synchronization;
+using ManicTime.Client.TagCombinations;
+using ManicTime.Client.TagCombinations.ServerTagCombinations;
 using Newtonsoft.Json.Linq;
+using Shared.Storage.Caching;
+using System.Reactive.Subjects;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.DeviceInformation;
 using Shared.Storage.DatabaseInitialization.Sql;
 using Shared.Storage.SQLite;
+using Xunit;
 
 namespace Tests
 {
@@ -33,6 +42,29 @@ namespace Tests
         public void WriteSettings(object settings)
         {
             File.WriteAllText(SettingsPath, JObject.FromObject(settings).ToString());
+        }
+
+        /// <summary>
+        /// The client's modules over the storage, with the events as subjects.
+        /// </summary>
+        public IContainer BuildClientContainer(Action<ContainerBuilder> register = null)
+        {
+            return BuildStorageContainer(b =>
+            {
+                b.RegisterModule<ClientStorageModule>();
+                b.RegisterModule<SynchronizationModule>();
+                b.RegisterModule<ClientStorageServerCommunicationModule>();
+                b.RegisterInstance(License.Changes);
+                RegisterSubject<TagCombinationListSaved>(b);
+                RegisterSubject<CachedValueUpdated<int, TagCombinationList>>(b);
+                RegisterSubject<ServerTagCombinationListSynchronizationStatusChanged>(b);
+                register?.Invoke(b);
+            });
+        }
+
+        public static void RegisterSubject<T>(ContainerBuilder builder)
+        {
+            builder.RegisterType<Subject<T>>().As<IObservable<T>>().As<IObserver<T>>().SingleInstance();
         }
 
         public IContainer BuildStorageContainer(Action<ContainerBuilder> register = null)
@@ -62,6 +94,19 @@ namespace Tests
             var server = SyncServer.Program.Build(new[] { "--urls", "http://127.0.0.1:0" }.Concat(args).ToArray());
             await server.StartAsync();
             return (server, server.Urls.Single());
+        }
+
+        /// <summary>
+        /// Waits until the condition holds, for at most ten seconds.
+        /// </summary>
+        public static async Task WaitUntilAsync(Func<bool> condition)
+        {
+            for (var i = 0; i < 100 && !condition(); i++)
+            {
+                await Task.Delay(100);
+            }
+
+            Assert.True(condition());
         }
 
         public void Dispose()

@@ -66,10 +66,11 @@ namespace ManicTime.Client
                 var serverKey = server.Id ?? string.Empty;
                 using (await _lock.LockAsync(serverKey, CancellationToken.None).ConfigureAwait(false))
                 {
-                    // A Home server is only pulled from; any other server type is only pushed to.
+                    // A Home server is only pulled from; any other server type both gets this
+                    // device's replicas pushed and has its own timelines pulled.
                     var direction = server.ServerType == SettingsServerType.Home
                         ? TimelineSynchronizationDirection.RemoteToLocal
-                        : TimelineSynchronizationDirection.LocalToRemote;
+                        : TimelineSynchronizationDirection.Both;
                     foreach (var serverTimeline in server.Timelines)
                     {
                         var serverTimelineUniqueKey = $"{serverKey};{serverTimeline.GetUniqueKey()}";
