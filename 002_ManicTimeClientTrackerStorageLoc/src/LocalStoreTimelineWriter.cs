@@ -231,7 +231,7 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
                     if (!alreadyCommited)
                     {
                         batch.CommitingChangeGeneratorTimelineState = changesByTimelineKey[timelineKey];
-                        await CommitChangesAsync(timeline, batch.CommitingChangeGeneratorTimelineState.Changes, cancellationToken).ConfigureAwait(false);
+                        timeline = await CommitChangesAsync(timeline, batch.CommitingChangeGeneratorTimelineState.Changes, cancellationToken).ConfigureAwait(false);
                     }
                     
                     _localStoreLog?.AddAsync(LogEntryType.Debug, new ChangeBatchCommited(batch.CommitingChangeGeneratorTimelineState));

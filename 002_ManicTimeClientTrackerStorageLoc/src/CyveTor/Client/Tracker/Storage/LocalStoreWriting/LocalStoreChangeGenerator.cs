@@ -109,11 +109,13 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
             {
                 var timelineState = stateByTimelineType[timeline.Schema.Type.Name];
                 var activityCache = _activityCache[timeline.TimelineKey];
-                // After all commands are processed, cached activities touched in this batch are
-                // brought up to date, so a later command in the next batch sees the newest state
-                // even before CommitTimelineState runs.
+                // After all commands are processed, cached activities whose newer changes were read
+                // back from storage are brought up to date. This batch's own changes enter the cache
+                // only in CommitTimelineState, once stored, so a retried batch regenerates them from
+                // the stored state.
                 var cachedActivitiesById = activityCache.GetAll().ToDictionary(kv => kv.Value.Change.EntityId);
-                timelineState.GetLastActivityChanges().Where(c => cachedActivitiesById.ContainsKey(c.EntityId)).Each(c =>
+                var ownChanges = new HashSet<Change>(timelineState.GetChanges());
+                timelineState.GetLastActivityChanges().Where(c => cachedActivitiesById.ContainsKey(c.EntityId) && !ownChanges.Contains(c)).Each(c =>
                 {
                     var cachedActivity = cachedActivitiesById[c.EntityId];
                     if (c.ChangeType == ChangeType.Delete)
