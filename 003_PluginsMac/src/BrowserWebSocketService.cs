@@ -22,7 +22,7 @@ namespace Plugins.Mac
         public void Start()
         {
             _server = new WebSocketServer(IPAddress.Loopback, Port);
-            _server.AddWebSocketService("/", () => new BrowserBehavior(this));
+            _server.AddWebSocketService<BrowserBehavior>("/", b => b.Service = this);
             _server.Start();
         }
 
@@ -42,12 +42,7 @@ namespace Plugins.Mac
 
         private class BrowserBehavior : WebSocketBehavior
         {
-            private readonly BrowserWebSocketService _service;
-
-            public BrowserBehavior(BrowserWebSocketService service)
-            {
-                _service = service;
-            }
+            public BrowserWebSocketService Service { get; set; }
 
             protected override void OnMessage(MessageEventArgs e)
             {
@@ -56,7 +51,7 @@ namespace Plugins.Mac
                     var message = JsonConvert.DeserializeObject<BrowserMessage>(e.Data);
                     if (message?.ProcessName != null)
                     {
-                        _service._lastMessages[message.ProcessName] = message;
+                        Service._lastMessages[message.ProcessName] = message;
                     }
                 }
                 catch (JsonException ex)
