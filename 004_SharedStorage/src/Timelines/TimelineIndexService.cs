@@ -135,12 +135,13 @@ namespace Shared.Storage.Timelines
                 // ones whose field it replaced.
                 foreach (var field in ReferenceFields)
                 {
-                    var newId = change.NewValues?.GetValueOrDefault<int?>(field);
-                    var oldId = change.ChangeType == ChangeType.Update ? change.OldValues?.GetValueOrDefault<int?>(field) : null;
                     if (change.ChangeType == ChangeType.Update && (change.OldValues == null || !change.OldValues.ContainsKey(field)))
                     {
                         continue;
                     }
+
+                    var newId = change.NewValues?.GetValueOrDefault<int?>(field);
+                    var oldId = change.ChangeType == ChangeType.Update ? change.OldValues.GetValueOrDefault<int?>(field) : null;
 
                     if (oldId != null)
                     {

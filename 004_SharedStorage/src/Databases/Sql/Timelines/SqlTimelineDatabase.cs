@@ -110,7 +110,7 @@ namespace Shared.Storage.Databases.Sql.Timelines
 
                 await _documentDatabase.DeleteAsync(transaction, TimelineDocumentType, new[] { timelineKey }, null, cancellationToken).ConfigureAwait(false);
                 ApplicationLog.WriteInfo($"Timeline {timelineKey} deleted by {environment?.EnvironmentId}: {reason}");
-                return timeline;
+                return (Timeline)null;
             }, cancellationToken, _ => _timelineCache.Set(timelineKey, null));
         }
 
