@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
@@ -16,6 +17,7 @@ using Plugins.Mac;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs;
 using WebSocketSharp;
+using WebSocketSharp.Server;
 using Xunit;
 
 namespace Tests
@@ -132,6 +134,9 @@ namespace Tests
                 using (var socket = new WebSocket($"ws://127.0.0.1:{BrowserWebSocketService.Port}/"))
                 {
                     socket.Connect();
+                    // A message that comes while the server still opens the connection is dropped: wait for its session.
+                    var server = (WebSocketServer)typeof(BrowserWebSocketService).GetField("_server", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(container.Resolve<BrowserWebSocketService>());
+                    await TestData.WaitUntilAsync(() => server.WebSocketServices["/"].Sessions.Count == 1);
                     socket.Send("{\"processName\": \"Firefox\", \"title\": \"Example\", \"url\": \"https://example.com/page\", \"isPrivate\": false}");
                     await Task.Delay(TimeSpan.FromSeconds(2.5));
                     socket.Send("{\"processName\": \"Firefox\", \"title\": \"Secret\", \"url\": \"https://secret.example/\", \"isPrivate\": true}");

@@ -263,29 +263,40 @@ namespace Tests
                 var cache = container.Resolve<TagCombinationListCache>();
                 Assert.Empty(await cache.RefreshCacheIfStaleAsync(TimeSpan.FromHours(1), None));
                 Task<TagCombinationList> GetAsync() => database.GetTagCombinationListAsync(ServerTagSource.TagCombinationListId, None);
+                // A call made just as a sync ends can get that finished sync back: wait for a new one.
+                async Task SynchronizeAsync()
+                {
+                    Task task;
+                    while ((task = sync.SynchronizeAsync()).IsCompleted)
+                    {
+                        await Task.Delay(10);
+                    }
+
+                    await task;
+                }
 
                 var published = await serverApi.PublishTagCombinationListAsync(new[] { "a, B, b" }, None);
-                await sync.SynchronizeAsync();
+                await SynchronizeAsync();
                 var created = await GetAsync();
                 Assert.Equal(published.ETag, created.CacheTimestamp);
                 Assert.Equal(new[] { "a", "B" }, created.TagCombinations.Single().Tags);
                 await TestData.WaitUntilAsync(() => cache.TagCombinationLists.SingleOrDefault()?.Timestamp?.Equals(created.Timestamp) == true);
 
                 published = await serverApi.PublishTagCombinationListAsync(new[] { "c" }, None);
-                await sync.SynchronizeAsync();
+                await SynchronizeAsync();
                 var updated = await GetAsync();
                 Assert.Equal(published.ETag, updated.CacheTimestamp);
                 Assert.Equal(created.Timestamp.Next().Sequence, updated.Timestamp.Sequence);
 
                 // Not modified: the list stays as it is.
-                await sync.SynchronizeAsync();
+                await SynchronizeAsync();
                 Assert.Equal(updated.Timestamp, (await GetAsync()).Timestamp);
                 await TestData.WaitUntilAsync(() => cache.TagCombinationLists.SingleOrDefault()?.Timestamp?.Equals(updated.Timestamp) == true);
 
                 // No server any more: the list is deleted.
                 data.WriteSettings(new { });
                 await TestData.WaitUntilAsync(() => container.Resolve<GlobalAppSettings>().GetSnapshot().GetServer() == null);
-                await sync.SynchronizeAsync();
+                await SynchronizeAsync();
                 Assert.Null(await GetAsync());
                 await TestData.WaitUntilAsync(() => cache.TagCombinationLists.Length == 0);
             }

@@ -32,6 +32,14 @@ namespace Oblatix.ManicTime.Shared.Logging
             Write(LogEntryType.Info, null, message);
         }
 
+        /// <summary>
+        /// Waits until every entry written so far is in the file.
+        /// </summary>
+        public static void Flush()
+        {
+            _file?.FlushAsync().Wait();
+        }
+
         private static void Write(LogEntryType level, Exception exception, string body)
         {
             // Errors of the log's own file have nowhere else to go, so they are dropped.

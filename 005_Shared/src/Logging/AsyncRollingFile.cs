@@ -51,6 +51,17 @@ namespace Oblatix.ManicTime.Shared.Logging
             }
         }
 
+        /// <summary>
+        /// The task ends once every text queued so far is written.
+        /// </summary>
+        public Task FlushAsync()
+        {
+            lock (_queue)
+            {
+                return _writer;
+            }
+        }
+
         private void WriteQueued()
         {
             while (true)

@@ -65,6 +65,7 @@ namespace ManicTimeTracker.Mac
                 Console.WriteLine("Stopped.");
             }
 
+            ApplicationLog.Flush();
             return 0;
         }
 
