@@ -3,12 +3,15 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reactive.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
+using ManicTime.Client.Tracker.EventTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ComputerUsageTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ComputerUsageTracking.InactivityTracking;
+using ManicTime.Client.Tracker.EventTracking.TrackerEvents;
 using ManicTime.Client.Tracker.Storage.Sp.LocalStoreWriting;
 using ManicTimeTracker.Mac;
 using Newtonsoft.Json.Linq;
@@ -159,12 +162,17 @@ namespace Tests
             WriteState("Safari", 501, "Apple");
             using (var container = Program.BuildContainer(_data.SettingsPath))
             {
+                // A tick reads the input time before it reports the application, so the input must
+                // come between two ticks' reads.
+                async Task TickAfterAsync(DateTime time) => await container.Resolve<IEventTracker>().Observe().OfType<ApplicationTrackerEvent>()
+                    .FirstAsync(e => e.Time > time).Timeout(TimeSpan.FromSeconds(10));
                 var services = await Program.StartAsync(container, CancellationToken.None);
                 await Task.Delay(TimeSpan.FromSeconds(1.5));
+                await TickAfterAsync(DateTime.Now);
                 // The last input.
                 var inputAt = DateTime.Now;
                 WriteState("Safari", 501, "Apple");
-                await Task.Delay(TimeSpan.FromSeconds(2));
+                await TickAfterAsync(DateTime.Now);
                 var now = Clock.DateTimeNow;
                 try
                 {
