@@ -342,6 +342,7 @@ namespace Tests
                 Assert.Equal(new[] { 2, 3 }, prepared.Changes.Select(c => c.ChangeId.Sequence));
                 Assert.Equal(new[] { "g1", "g2" }, prepared.Changes.Select(c => c.NewValues.GetValue<string>("key")));
                 Assert.Equal(prepared.Timeline.PublicChangeLog.CommitedRange.To, prepared.Timeline.PrivateChangeLog.ContinuesFrom);
+                Assert.Equal(prepared.Timeline.Timestamp, (await service.GetTimelineAsync("tags", None)).Timestamp);
 
                 // Publishing the first two drops them from the private log.
                 timeline = await service.ImportPublicChangesAsync(prepared.Timeline, prepared.Changes, TimelinePropertyUpdates.Empty, null, None);

@@ -351,7 +351,9 @@ namespace Shared.Storage.Databases.Sql.Timelines
                 await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
             }
 
-            if (result is Timeline timeline)
+            // A renumbering saves the timeline that TimelineChanges carries.
+            var timeline = result as Timeline ?? (result as TimelineChanges)?.Timeline;
+            if (timeline != null)
             {
                 _timelineCache.Set(timeline.TimelineKey, timeline);
             }
