@@ -66,8 +66,8 @@ namespace ManicTime.Client
                 var serverKey = server.Id ?? string.Empty;
                 using (await _lock.LockAsync(serverKey, CancellationToken.None).ConfigureAwait(false))
                 {
-                    // A Home server is only pulled from; any other server type both gets this
-                    // device's replicas pushed and has its own timelines pulled.
+                    // The sync tells only LocalToRemote apart, which neither sends a replica's
+                    // private changes nor pulls; Home's RemoteToLocal syncs as Both does.
                     var direction = server.ServerType == SettingsServerType.Home
                         ? TimelineSynchronizationDirection.RemoteToLocal
                         : TimelineSynchronizationDirection.Both;
