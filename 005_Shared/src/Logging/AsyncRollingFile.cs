@@ -9,7 +9,7 @@ namespace Oblatix.ManicTime.Shared.Logging
     /// <summary>
     /// Appends text in the background, in order, and rolls the file by size: name.log becomes
     /// name.1.log, name.1.log becomes name.2.log, and so on up to maxOldFileCount old files.
-    /// Errors go to onError.
+    /// Errors go to onError. tempPath goes unused: the file is appended in place.
     /// </summary>
     public class AsyncRollingFile
     {
@@ -17,7 +17,6 @@ namespace Oblatix.ManicTime.Shared.Logging
         private readonly int _maxOldFileAgeInDays;
         private readonly int _maxOldFileCount;
         private readonly long _maxFileSize;
-        private readonly string _tempPath;
         private readonly Action<Exception> _onError;
         private readonly Queue<string> _queue = new Queue<string>();
         private Task _writer = Task.CompletedTask;
@@ -29,7 +28,6 @@ namespace Oblatix.ManicTime.Shared.Logging
             _maxOldFileAgeInDays = maxOldFileAgeInDays;
             _maxOldFileCount = maxOldFileCount;
             _maxFileSize = maxFileSizeInMb * 1024L * 1024L;
-            _tempPath = tempPath;
             _onError = onError;
         }
 
@@ -97,11 +95,6 @@ namespace Oblatix.ManicTime.Shared.Logging
         private void Write(string text)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_filePath));
-            if (_tempPath != null)
-            {
-                Directory.CreateDirectory(_tempPath);
-            }
-
             var file = new FileInfo(_filePath);
             if (file.Exists && file.Length > 0 && file.Length + Encoding.UTF8.GetByteCount(text) > _maxFileSize)
             {
