@@ -1,6 +1,5 @@
 using System;
 using System.Reactive.Linq;
-using System.Reactive.Subjects;
 
 namespace ManicTime.Client.Licensing
 {
@@ -10,8 +9,6 @@ namespace ManicTime.Client.Licensing
     /// </summary>
     public class License
     {
-        private static readonly Subject<LicenseChanged> ChangesSubject = new Subject<LicenseChanged>();
-
         private License()
         {
         }
@@ -19,9 +16,9 @@ namespace ManicTime.Client.Licensing
         public static License Current { get; } = new License();
 
         /// <summary>
-        /// Licence changes for consumers. Nothing pushes to it, because Current never changes.
+        /// Licence changes for consumers: none, because Current never changes.
         /// </summary>
-        public static IObservable<LicenseChanged> Changes { get; } = ChangesSubject.AsObservable();
+        public static IObservable<LicenseChanged> Changes { get; } = Observable.Never<LicenseChanged>();
 
         public bool SupportsAllFeatures()
         {
