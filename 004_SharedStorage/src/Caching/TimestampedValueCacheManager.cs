@@ -61,9 +61,9 @@ namespace Shared.Storage.Caching
             var updates = new List<CachedValueUpdated<TKey, TValue>>();
             foreach (var key in _values.Keys.Union(loadedByKey.Keys).ToArray())
             {
-                var current = _values.TryGetValue(key, out var c) ? c : null;
-                var loadedValue = loadedByKey.TryGetValue(key, out var l) ? l : null;
-                var changedMeanwhile = !ReferenceEquals(current, before.TryGetValue(key, out var b) ? b : null);
+                var current = _values.GetValueOrDefault(key);
+                var loadedValue = loadedByKey.GetValueOrDefault(key);
+                var changedMeanwhile = !ReferenceEquals(current, before.GetValueOrDefault(key));
                 if (changedMeanwhile && (loadedValue == null || IsNewer(current, loadedValue)))
                 {
                     continue;
@@ -85,7 +85,7 @@ namespace Shared.Storage.Caching
         /// </summary>
         public CachedValueUpdated<TKey, TValue> Update(TKey key, TValue valueAfterSave)
         {
-            var current = _values.TryGetValue(key, out var c) ? c : null;
+            var current = _values.GetValueOrDefault(key);
             if (valueAfterSave != null && current != null && !IsNewer(valueAfterSave, current))
             {
                 return null;

@@ -22,7 +22,7 @@ namespace Shared.Storage.Databases.Sql.Timelines
         {
             lock (_changes)
             {
-                return _changes.TryGetValue((changeLogKey, changeId), out var change) ? change : null;
+                return _changes.GetValueOrDefault((changeLogKey, changeId));
             }
         }
 
