@@ -165,11 +165,12 @@ namespace Shared.Storage.Databases.Sql.Timelines
                         }, cancellationToken).ConfigureAwait(false);
                     }
 
-                    var remaining = await ReadChangesAsync(transaction, privateChangeLog.Key, "", new DbQueryParameter[0], cancellationToken).ConfigureAwait(false);
+                    var first = (await ReadChangesAsync(transaction, privateChangeLog.Key, "order by Sequence limit 1", new DbQueryParameter[0], cancellationToken).ConfigureAwait(false)).SingleOrDefault();
+                    var last = (await ReadChangesAsync(transaction, privateChangeLog.Key, "order by Sequence desc limit 1", new DbQueryParameter[0], cancellationToken).ConfigureAwait(false)).SingleOrDefault();
                     var publicTo = document.PublicChangeLog.CommitedRange?.To;
-                    var continuesFromHead = remaining.Length == 0 || publicTo != null && remaining[0].ChangeId.Sequence == publicTo.Sequence + 1;
+                    var continuesFromHead = first == null || publicTo != null && first.ChangeId.Sequence == publicTo.Sequence + 1;
                     document.PrivateChangeLog = new ChangeLog(privateChangeLog.Key,
-                        remaining.Length == 0 ? null : new ChangeLogRange(remaining[0].ChangeId, remaining[remaining.Length - 1].ChangeId),
+                        first == null ? null : new ChangeLogRange(first.ChangeId, last.ChangeId),
                         continuesFromHead ? publicTo : privateChangeLog.ContinuesFrom, null);
                 }
 
@@ -231,11 +232,16 @@ namespace Shared.Storage.Databases.Sql.Timelines
 
             return InTransactionAsync(async transaction =>
             {
-                var changes = await ReadChangesAsync(transaction, timeline.PrivateChangeLogKey, "", new DbQueryParameter[0], cancellationToken).ConfigureAwait(false);
                 var publicTo = timeline.PublicChangeLog.CommitedRange?.To;
-                if (changes.Length == 0 || Equals(timeline.PrivateChangeLog.ContinuesFrom, publicTo))
+                if (Equals(timeline.PrivateChangeLog.ContinuesFrom, publicTo))
                 {
-                    return new TimelineChanges(timeline, changes.Take(maxChangeCount).ToArray());
+                    return new TimelineChanges(timeline, await ReadChangesAfterAsync(transaction, timeline.PrivateChangeLogKey, 0, maxChangeCount, cancellationToken).ConfigureAwait(false));
+                }
+
+                var changes = await ReadChangesAsync(transaction, timeline.PrivateChangeLogKey, "", new DbQueryParameter[0], cancellationToken).ConfigureAwait(false);
+                if (changes.Length == 0)
+                {
+                    return new TimelineChanges(timeline, changes);
                 }
 
                 // The public head moved: the private changes are numbered anew after it.
