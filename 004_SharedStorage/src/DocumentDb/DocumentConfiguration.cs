@@ -26,7 +26,6 @@ namespace Shared.Storage.DocumentDb
         internal Func<T, string> GetTimestamp { get; private set; }
         internal Func<string, string> ComputeNextTimestamp { get; private set; }
         internal HashSet<string> NotSerializedProperties { get; } = new HashSet<string>();
-        internal bool IsUpdatedUtcTimeSet { get; private set; }
         internal bool IsUpdatedTimeLocal { get; private set; }
         internal Func<T, DocumentMetadata, T> UpdateDocumentMetadata { get; private set; } = (d, m) => d;
 
@@ -70,7 +69,6 @@ namespace Shared.Storage.DocumentDb
 
         public DocumentConfiguration<T> SetUpdatedUtcTime(Expression<Func<T, DateTime>> updatedUtcTime, bool isLocalTime)
         {
-            IsUpdatedUtcTimeSet = true;
             IsUpdatedTimeLocal = isLocalTime;
             return this;
         }
