@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ComputerUsageTracking;
 using ManicTime.Client.Tracker.EventTracking.TrackerEvents;
+using ManicTime.Client.Tracker.Storage.Sp.LocalStoreWriting;
 using ManicTime.Client.Tracker.TimelineCommandGenerators.Commands;
 using ManicTime.Client.Tracker.TimelineCommandGenerators.TimelineFactories;
 using Shared.Storage.Timelines.ChangeLogs.Schema;
@@ -17,10 +18,6 @@ namespace ManicTime.Client.Tracker.TimelineCommandGenerators
     /// </summary>
     public class AggregateTimelineCommandGenerator
     {
-        private const string ActiveGroupKey = "CyveTor/Active";
-        private const string InactiveGroupKey = "CyveTor/Inactive";
-        private const string LockedGroupKey = "CyveTor/Locked";
-
         private readonly ApplicationGroupValueProvider _applicationGroupValueProvider;
         private readonly DocumentGroupValueProvider _documentGroupValueProvider;
         private CurrentActivity _application;
@@ -48,7 +45,7 @@ namespace ManicTime.Client.Tracker.TimelineCommandGenerators
                 if (@event is ApplicationTrackerEvent application)
                 {
                     ProcessApplication(application, timeTracker);
-                    SetUsage(ActiveGroupKey, application.Time, computerUsage);
+                    SetUsage(TrackerTimelineService.ActiveGroupKey, application.Time, computerUsage);
                 }
                 else if (@event is ComputerUsageTrackerEvent usage && usage.UsageType != ComputerUsageType.Unknown)
                 {
@@ -58,11 +55,11 @@ namespace ManicTime.Client.Tracker.TimelineCommandGenerators
                         CutBack(_application, usage.Time, timeTracker);
                         _application = null;
                         _usage = CutBack(_usage, usage.Time, computerUsage);
-                        SetUsage(usage.UsageType == ComputerUsageType.Locked ? LockedGroupKey : InactiveGroupKey, usage.Time, computerUsage);
+                        SetUsage(usage.UsageType == ComputerUsageType.Locked ? TrackerTimelineService.LockedGroupKey : TrackerTimelineService.InactiveGroupKey, usage.Time, computerUsage);
                     }
                     else
                     {
-                        SetUsage(ActiveGroupKey, usage.Time, computerUsage);
+                        SetUsage(TrackerTimelineService.ActiveGroupKey, usage.Time, computerUsage);
                     }
                 }
             }

@@ -19,14 +19,18 @@ namespace ManicTime.Client.Tracker.Storage.Sp.LocalStoreWriting
     {
         private static readonly ChangeLogSchema[] Schemas = { ChangeLogSchemas.Applications, ChangeLogSchemas.Documents, ChangeLogSchemas.ComputerUsage };
 
+        public const string ActiveGroupKey = "CyveTor/Active";
+        public const string InactiveGroupKey = "CyveTor/Inactive";
+        public const string LockedGroupKey = "CyveTor/Locked";
+
         /// <summary>
         /// Computer-usage activities name their group only by key, so the groups come with the timeline.
         /// </summary>
         private static readonly (string Key, string Name, string Color)[] ComputerUsageGroups =
         {
-            ("CyveTor/Active", "Active", "#4CAF50"),
-            ("CyveTor/Inactive", "Inactive", "#BDBDBD"),
-            ("CyveTor/Locked", "Locked", "#757575")
+            (ActiveGroupKey, "Active", "#4CAF50"),
+            (InactiveGroupKey, "Inactive", "#BDBDBD"),
+            (LockedGroupKey, "Locked", "#757575")
         };
 
         private readonly ITimelineService _timelineService;
