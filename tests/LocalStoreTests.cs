@@ -61,22 +61,6 @@ namespace Tests
                 title, host == null ? null : new DocumentInfo { DocumentGroupName = host, DocumentName = $"https://{host}/", DocumentType = "WebSite" });
         }
 
-        /// <summary>
-        /// The live entities of each tracker timeline, by timeline type: the last change of each.
-        /// </summary>
-        private static async Task<Dictionary<string, Change[]>> ReadAsync(IContainer container, string entityType = EntityTypes.Activity)
-        {
-            var result = new Dictionary<string, Change[]>();
-            foreach (var timeline in await container.Resolve<TrackerTimelineService>().EnsureTimelinesExistAsync(None))
-            {
-                var changes = (await container.Resolve<ITimelineService>().GetNewChangesAsync(timeline.TimelineKey, null, 100000, None)).Changes;
-                result[timeline.Schema.Type.Name] = changes.Where(c => c.EntityType == entityType).GroupBy(c => c.EntityId).Select(g => g.Last())
-                    .Where(c => c.ChangeType != ChangeType.Delete).OrderBy(c => c.EntityId).ToArray();
-            }
-
-            return result;
-        }
-
         private static (DateTimeOffset, DateTimeOffset) Interval(Change change)
         {
             var interval = change.NewValues.GetActivityTimeInterval();
@@ -96,8 +80,8 @@ namespace Tests
                     .ToList().ForEach(tracker.Events.OnNext);
                 await writer.FlushAsync(TimeSpan.Zero, None);
 
-                var activities = await ReadAsync(container);
-                var groups = await ReadAsync(container, EntityTypes.Group);
+                var activities = await TestData.ReadLiveAsync(container);
+                var groups = await TestData.ReadLiveAsync(container, EntityTypes.Group);
                 var applications = activities["CyveTor/Applications"];
                 Assert.Equal(new[] { "Inbox", "News" }, applications.Select(a => a.NewValues.GetValue<string>("name")));
                 Assert.Equal((T0, T0.AddSeconds(1)), Interval(applications[0]));
@@ -126,7 +110,7 @@ namespace Tests
                 await writer.FlushAsync(TimeSpan.Zero, None);
                 tracker.Events.OnNext(App(4, "Mail", "Inbox"));
                 await writer.FlushAsync(TimeSpan.Zero, None);
-                Assert.Equal((T0, T0.AddSeconds(4)), Interval((await ReadAsync(container))["CyveTor/Applications"].Single()));
+                Assert.Equal((T0, T0.AddSeconds(4)), Interval((await TestData.ReadLiveAsync(container))["CyveTor/Applications"].Single()));
 
                 // The last input was at 5 s: the editor's activity is cut back to it.
                 new TrackerEvent[] { App(6, "Editor", "a.txt"), App(8, "Editor", "a.txt"), new ComputerUsageTrackerEvent(T0.AddSeconds(5), ComputerUsageType.Inactive, "Idle") }
@@ -137,7 +121,7 @@ namespace Tests
                     .ToList().ForEach(tracker.Events.OnNext);
                 await writer.FlushAsync(TimeSpan.Zero, None);
 
-                var activities = await ReadAsync(container);
+                var activities = await TestData.ReadLiveAsync(container);
                 Assert.Equal(new[] { (T0, T0.AddSeconds(4)), (T0.AddSeconds(4), T0.AddSeconds(5)) }, activities["CyveTor/Applications"].Select(Interval));
                 var usage = activities["CyveTor/ComputerUsage"];
                 Assert.Equal((T0, T0.AddSeconds(5)), Interval(usage[0]));
@@ -172,7 +156,7 @@ namespace Tests
                 var timeline = (await container.Resolve<TrackerTimelineService>().EnsureTimelinesExistAsync(None))[0];
                 var changes = (await container.Resolve<ITimelineService>().GetNewChangesAsync(timeline.TimelineKey, null, 1000, None)).Changes;
                 Assert.Equal(4, changes.Length);
-                Assert.Equal(new[] { "Inbox", "a.txt" }, (await ReadAsync(container))["CyveTor/Applications"].Select(a => a.NewValues.GetValue<string>("name")));
+                Assert.Equal(new[] { "Inbox", "a.txt" }, (await TestData.ReadLiveAsync(container))["CyveTor/Applications"].Select(a => a.NewValues.GetValue<string>("name")));
                 await writer.StopAsync(None);
             }
         }
@@ -191,7 +175,7 @@ namespace Tests
                         writer.Start(true);
                         Enumerable.Range(0, 2500).Select(i => App(i, "App" + i / 100, "Window")).ToList().ForEach(tracker.Events.OnNext);
                         await writer.FlushAsync(TimeSpan.Zero, None);
-                        Assert.Equal(25, (await ReadAsync(container))["CyveTor/Applications"].Length);
+                        Assert.Equal(25, (await TestData.ReadLiveAsync(container))["CyveTor/Applications"].Length);
                         await writer.StopAsync(None);
                     }
 

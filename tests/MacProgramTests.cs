@@ -12,12 +12,10 @@ using ManicTime.Client.Tracker.EventTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ComputerUsageTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ComputerUsageTracking.InactivityTracking;
 using ManicTime.Client.Tracker.EventTracking.TrackerEvents;
-using ManicTime.Client.Tracker.Storage.Sp.LocalStoreWriting;
 using ManicTimeTracker.Mac;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Shared;
 using Plugins.Mac;
-using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs;
 using WebSocketSharp;
 using WebSocketSharp.Server;
@@ -61,17 +59,9 @@ namespace Tests
         /// </summary>
         private static async Task<Dictionary<string, (Change Activity, string GroupKey)[]>> ReadAsync(IContainer container)
         {
-            var result = new Dictionary<string, (Change, string)[]>();
-            foreach (var timeline in await container.Resolve<TrackerTimelineService>().EnsureTimelinesExistAsync(CancellationToken.None))
-            {
-                var live = (await container.Resolve<ITimelineService>().GetNewChangesAsync(timeline.TimelineKey, null, 10000, CancellationToken.None)).Changes
-                    .GroupBy(c => c.EntityId).Select(g => g.Last()).Where(c => c.ChangeType != ChangeType.Delete).ToArray();
-                var groupKeys = live.Where(c => c.EntityType == EntityTypes.Group).ToDictionary(c => c.EntityId, c => c.NewValues.GetValue<string>("key"));
-                result[timeline.Schema.Type.Name] = live.Where(c => c.EntityType == EntityTypes.Activity).OrderBy(c => c.EntityId)
-                    .Select(c => (c, groupKeys[c.NewValues.GetValue<int>("groupId")])).ToArray();
-            }
-
-            return result;
+            var groups = await TestData.ReadLiveAsync(container, EntityTypes.Group);
+            return (await TestData.ReadLiveAsync(container)).ToDictionary(p => p.Key, p => p.Value
+                .Select(c => (c, groups[p.Key].Single(g => g.EntityId == c.NewValues.GetValue<int>("groupId")).NewValues.GetValue<string>("key"))).ToArray());
         }
 
         [Fact]

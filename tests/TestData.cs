@@ -12,6 +12,7 @@ using ManicTime.Client.Storage;
 using ManicTime.Client.Synchronization;
 using ManicTime.Client.TagCombinations;
 using ManicTime.Client.TagCombinations.ServerTagCombinations;
+using ManicTime.Client.Tracker.Storage.Sp.LocalStoreWriting;
 using Newtonsoft.Json.Linq;
 using Shared.Storage.Caching;
 using System.Reactive.Subjects;
@@ -19,6 +20,8 @@ using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.DeviceInformation;
 using Shared.Storage.DatabaseInitialization.Sql;
 using Shared.Storage.SQLite;
+using Shared.Storage.Timelines;
+using Shared.Storage.Timelines.ChangeLogs;
 using Xunit;
 
 namespace Tests
@@ -84,6 +87,22 @@ namespace Tests
             }
 
             return container;
+        }
+
+        /// <summary>
+        /// The live entities of each tracker timeline, by timeline type: the last change of each.
+        /// </summary>
+        public static async Task<Dictionary<string, Change[]>> ReadLiveAsync(IContainer container, string entityType = EntityTypes.Activity)
+        {
+            var result = new Dictionary<string, Change[]>();
+            foreach (var timeline in await container.Resolve<TrackerTimelineService>().EnsureTimelinesExistAsync(CancellationToken.None))
+            {
+                var changes = (await container.Resolve<ITimelineService>().GetNewChangesAsync(timeline.TimelineKey, null, 100000, CancellationToken.None)).Changes;
+                result[timeline.Schema.Type.Name] = changes.Where(c => c.EntityType == entityType).GroupBy(c => c.EntityId).Select(g => g.Last())
+                    .Where(c => c.ChangeType != ChangeType.Delete).OrderBy(c => c.EntityId).ToArray();
+            }
+
+            return result;
         }
 
         /// <summary>
