@@ -219,8 +219,7 @@ namespace Tests
                 // A sync asked for would start three seconds after the commit.
                 await Task.Delay(TimeSpan.FromSeconds(5));
                 Assert.Empty(statuses);
-                using (var client = container.Resolve<ManicTime.Client.ServerCommunication.ServerHttpClientFactory>()
-                    .CreateHttpClient(url, ManicTime.Client.ServerCommunication.NoCredentials.Value, new KeyValuePair<string, string>[0]))
+                using (var client = TestData.CreateClient(container, url))
                 {
                     Assert.Empty((await client.GetTimelinesAsync(null, false, null, null, None)).Resource.Timelines);
                 }

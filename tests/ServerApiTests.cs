@@ -49,18 +49,12 @@ namespace Tests
             _data.Dispose();
         }
 
-        private ServerHttpClientSender CreateSender()
-        {
-            return new ServerHttpClientSender(NoCredentials.Value, new KeyValuePair<string, string>[0],
-                _container.Resolve<ServerHttpHeaders>(), _container.Resolve<ISslCertificateExceptionDatabase>());
-        }
-
         [Fact]
         public async Task SignInReadsTheSchemeChecksNtlmAndGetsOAuthTokens()
         {
             var (bearer, bearerUrl) = await TestData.StartSyncServerAsync("--auth", "bearer", "--user", "alice:secret");
             var (ntlm, ntlmUrl) = await TestData.StartSyncServerAsync("--auth", "ntlm");
-            using (var sender = CreateSender())
+            using (var sender = TestData.CreateSender(_container))
             {
                 var bearerApi = new ServerApiV3(sender, bearerUrl, new UrlCache());
                 Assert.Equal(HttpAuthenticationMethods.Bearer, await bearerApi.GetAuthenticationTypeAsync(None));
@@ -72,8 +66,7 @@ namespace Tests
                     (await bearerApi.AuthenticateNtlmAsync(new NetworkCredential("alice", "secret"), None)).Status);
 
                 // The issued token opens the API.
-                using (var client = new ServerHttpClient(new ServerHttpClientSender(new BearerCredentials(good.AccessToken), new KeyValuePair<string, string>[0],
-                    _container.Resolve<ServerHttpHeaders>(), _container.Resolve<ISslCertificateExceptionDatabase>()), bearerUrl, new UrlCache()))
+                using (var client = _container.Resolve<ServerHttpClientFactory>().CreateHttpClient(bearerUrl, new BearerCredentials(good.AccessToken), new KeyValuePair<string, string>[0]))
                 {
                     Assert.Empty((await client.GetTimelinesAsync(null, false, null, null, None)).Resource.Timelines);
                 }
@@ -93,7 +86,7 @@ namespace Tests
         {
             var (server, url) = await TestData.StartSyncServerAsync();
             var urlCache = new UrlCache();
-            using (var sender = CreateSender())
+            using (var sender = TestData.CreateSender(_container))
             {
                 var api = new ServerApiV3(sender, url, urlCache);
                 var schema = V3TimelineSchemaResource.Create(ChangeLogSchemas.Applications.Type);
@@ -146,7 +139,7 @@ namespace Tests
             var (older, olderUrl) = await TestData.StartSyncServerAsync("--version", "4.5.0.0");
             var (oldest, oldestUrl) = await TestData.StartSyncServerAsync("--version", "3.0.0.0");
             var schema = V3TimelineSchemaResource.Create(ChangeLogSchemas.Tag.Type);
-            using (var sender = CreateSender())
+            using (var sender = TestData.CreateSender(_container))
             {
                 var created = await new ServerApiV3(sender, olderUrl, new UrlCache()).PublishTimeline(null, null, schema, null, false, None);
                 Assert.Equal(ChangeLogSchemas.Tag.Type.Name, created.Resource.Schema.Name);
@@ -163,7 +156,7 @@ namespace Tests
         public async Task TagCombinationListWithETagsAndClientState()
         {
             var (server, url) = await TestData.StartSyncServerAsync();
-            using (var sender = CreateSender())
+            using (var sender = TestData.CreateSender(_container))
             {
                 var api = new ServerApiV2(sender, url);
                 var first = await api.GetTagCombinationListAsync(null, None);

@@ -59,11 +59,6 @@ namespace Tests
             }).ToArray();
         }
 
-        private static ServerHttpClient CreateClient(IContainer container, string url)
-        {
-            return container.Resolve<ServerHttpClientFactory>().CreateHttpClient(url, NoCredentials.Value, new KeyValuePair<string, string>[0]);
-        }
-
         /// <summary>
         /// What ServerSynchronizationService starts for one server timeline, behind its licence check.
         /// </summary>
@@ -99,7 +94,7 @@ namespace Tests
 
                 await SyncAsync(container);
 
-                using (var client = CreateClient(container, url))
+                using (var client = TestData.CreateClient(container, url))
                 {
                     var remote = (await client.GetChangesAsync("apps", null, 100, None)).Resource;
                     Assert.Equal(new[] { "g1", "g2", "g3" }, remote.Changes.Select(c => c.NewValues.GetValue<string>("key")));
@@ -118,7 +113,7 @@ namespace Tests
             var (server, url) = await TestData.StartSyncServerAsync();
             using (var data = new TestData(Settings(url, ServerHomed(ChangeLogSchemas.Tag.Type.Name))))
             using (var container = data.BuildClientContainer())
-            using (var client = CreateClient(container, url))
+            using (var client = TestData.CreateClient(container, url))
             {
                 var service = container.Resolve<ITimelineService>();
                 var tags = (await client.PublishTimelineAsync(null, null, V3TimelineSchemaResource.Create(ChangeLogSchemas.Tag.Type), null, false, None)).Resource;
@@ -158,7 +153,7 @@ namespace Tests
             var (server, url) = await TestData.StartSyncServerAsync();
             using (var data = new TestData(Settings(url, Device(ChangeLogSchemas.Applications.Type.Name))))
             using (var container = data.BuildClientContainer(b => b.RegisterType<ServerSynchronizationStartupService>()))
-            using (var sender = new ServerHttpClientSender(NoCredentials.Value, new KeyValuePair<string, string>[0], container.Resolve<ServerHttpHeaders>(), null))
+            using (var sender = TestData.CreateSender(container))
             {
                 Assert.False(License.Current.SupportsAllFeatures());
                 await new ServerApiV2(sender, url).PublishTagCombinationListAsync(new[] { "a" }, None);
@@ -180,7 +175,7 @@ namespace Tests
                 await startup.StopAsync(None);
 
                 Assert.Empty(statuses);
-                using (var client = CreateClient(container, url))
+                using (var client = TestData.CreateClient(container, url))
                 {
                     Assert.Empty((await client.GetTimelinesAsync(null, false, null, null, None)).Resource.Timelines);
                 }
@@ -255,7 +250,7 @@ namespace Tests
             var (server, url) = await TestData.StartSyncServerAsync();
             using (var data = new TestData(Settings(url)))
             using (var container = data.BuildClientContainer())
-            using (var sender = new ServerHttpClientSender(NoCredentials.Value, new KeyValuePair<string, string>[0], container.Resolve<ServerHttpHeaders>(), null))
+            using (var sender = TestData.CreateSender(container))
             {
                 var serverApi = new ServerApiV2(sender, url);
                 var sync = container.Resolve<ServerTagCombinationListSynchronizationService>();

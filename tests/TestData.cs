@@ -9,6 +9,7 @@ using Autofac;
 using ManicTime.Client.Licensing;
 using ManicTime.Client.ServerCommunication;
 using ManicTime.Client.Storage;
+using ManicTime.Client.Storage.SslCertificates;
 using ManicTime.Client.Synchronization;
 using ManicTime.Client.TagCombinations;
 using ManicTime.Client.TagCombinations.ServerTagCombinations;
@@ -103,6 +104,17 @@ namespace Tests
             }
 
             return result;
+        }
+
+        public static ServerHttpClientSender CreateSender(IContainer container)
+        {
+            return new ServerHttpClientSender(NoCredentials.Value, new KeyValuePair<string, string>[0],
+                container.Resolve<ServerHttpHeaders>(), container.Resolve<ISslCertificateExceptionDatabase>());
+        }
+
+        public static ServerHttpClient CreateClient(IContainer container, string url)
+        {
+            return container.Resolve<ServerHttpClientFactory>().CreateHttpClient(url, NoCredentials.Value, new KeyValuePair<string, string>[0]);
         }
 
         /// <summary>
