@@ -14,9 +14,9 @@ using ManicTime.Client.Synchronization;
 using ManicTime.Client.TagCombinations;
 using ManicTime.Client.TagCombinations.ServerTagCombinations;
 using ManicTime.Client.Tracker.Storage.Sp.LocalStoreWriting;
+using ManicTimeTracker.Mac;
 using Newtonsoft.Json.Linq;
 using Shared.Storage.Caching;
-using System.Reactive.Subjects;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.DeviceInformation;
 using Shared.Storage.DatabaseInitialization.Sql;
@@ -59,16 +59,11 @@ namespace Tests
                 b.RegisterModule<SynchronizationModule>();
                 b.RegisterModule<ClientStorageServerCommunicationModule>();
                 b.RegisterInstance(License.Changes);
-                RegisterSubject<TagCombinationListSaved>(b);
-                RegisterSubject<CachedValueUpdated<int, TagCombinationList>>(b);
-                RegisterSubject<ServerTagCombinationListSynchronizationStatusChanged>(b);
+                Program.RegisterSubject<TagCombinationListSaved>(b);
+                Program.RegisterSubject<CachedValueUpdated<int, TagCombinationList>>(b);
+                Program.RegisterSubject<ServerTagCombinationListSynchronizationStatusChanged>(b);
                 register?.Invoke(b);
             });
-        }
-
-        public static void RegisterSubject<T>(ContainerBuilder builder)
-        {
-            builder.RegisterType<Subject<T>>().As<IObservable<T>>().As<IObserver<T>>().SingleInstance();
         }
 
         public IContainer BuildStorageContainer(Action<ContainerBuilder> register = null)

@@ -139,7 +139,7 @@ namespace ManicTimeTracker.Mac
             }
         }
 
-        private static void RegisterSubject<T>(ContainerBuilder builder)
+        public static void RegisterSubject<T>(ContainerBuilder builder)
         {
             builder.RegisterType<Subject<T>>().As<IObservable<T>>().As<IObserver<T>>().SingleInstance();
         }
