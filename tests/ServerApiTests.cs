@@ -73,7 +73,8 @@ namespace Tests
 
                 var ntlmApi = new ServerApiV3(sender, ntlmUrl, new UrlCache());
                 Assert.Equal(HttpAuthenticationMethods.Ntlm, await ntlmApi.GetAuthenticationTypeAsync(None));
-                Assert.Equal(HttpAuthenticationStatus.Success, (await ntlmApi.AuthenticateNtlmAsync(new NetworkCredential("u", "p"), None)).Status);
+                // The stand-in answers every request with the NTLM challenge, so it refuses any credentials.
+                Assert.Equal(HttpAuthenticationStatus.InvalidCredentials, (await ntlmApi.AuthenticateNtlmAsync(new NetworkCredential("u", "p"), None)).Status);
                 Assert.Equal(HttpAuthenticationStatus.UnsupportedAuthenticationMethod, (await ntlmApi.AuthenticateOAuthAsync("u", "p", None)).Status);
             }
 

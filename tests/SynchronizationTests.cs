@@ -62,13 +62,14 @@ namespace Tests
         /// <summary>
         /// What ServerSynchronizationService starts for one server timeline, behind its licence check.
         /// </summary>
-        private static Task SyncAsync(IContainer container, ITimelineSynchronizerMaxChangeIdFilterProvider filter = null)
+        private static Task SyncAsync(IContainer container, ITimelineSynchronizerMaxChangeIdFilterProvider filter = null,
+            TimelineSynchronizationDirection direction = TimelineSynchronizationDirection.Both)
         {
             var server = container.Resolve<GlobalAppSettings>().GetSnapshot().GetServer();
             var serverTimeline = server.Timelines.Single();
             var factory = container.Resolve<TimelineSynchronizationFactory>();
             return container.Resolve<TimelineSynchronizationService>().SynchronizeAsync(factory.CreateRemote(server, serverTimeline),
-                factory.CreateLocal(serverTimeline), factory.CreateHandler(server, serverTimeline), TimelineSynchronizationDirection.Both,
+                factory.CreateLocal(serverTimeline), factory.CreateHandler(server, serverTimeline), direction,
                 1000, false, filter, () => true, None);
         }
 
@@ -92,7 +93,10 @@ namespace Tests
                 Assert.NotNull(timeline.PrivateChangeLog);
                 await service.AddChangesAsync(timeline, Groups(null, 3), null, await CurrentEnvironmentAsync(container), true, None);
 
-                await SyncAsync(container);
+                // A Home server's pull-only sync sends no private changes; a push-only one does.
+                await SyncAsync(container, direction: TimelineSynchronizationDirection.RemoteToLocal);
+                Assert.NotNull((await service.GetTimelineAsync("apps", None)).PrivateChangeLog.CommitedRange);
+                await SyncAsync(container, direction: TimelineSynchronizationDirection.LocalToRemote);
 
                 using (var client = TestData.CreateClient(container, url))
                 {
@@ -287,6 +291,12 @@ namespace Tests
                 await SynchronizeAsync();
                 Assert.Equal(updated.Timestamp, (await GetAsync()).Timestamp);
                 await TestData.WaitUntilAsync(() => cache.TagCombinationLists.SingleOrDefault()?.Timestamp?.Equals(updated.Timestamp) == true);
+
+                // Sync paused: the list stays.
+                data.WriteSettings(new { servers = new[] { new { id = "s", url, serverType = "ManicTimeServer", isSyncPaused = true } } });
+                await TestData.WaitUntilAsync(() => container.Resolve<GlobalAppSettings>().GetSnapshot().GetServer().IsSyncPaused);
+                await SynchronizeAsync();
+                Assert.Equal(updated.Timestamp, (await GetAsync()).Timestamp);
 
                 // No server any more: the list is deleted.
                 data.WriteSettings(new { });

@@ -118,8 +118,7 @@ namespace ManicTime.Client
 			// interleave.
 			using (await LockTimelineForUpdateAsync(timelineKey, cancellationToken).ConfigureAwait(false))
 			{
-				// Blocks synchronously on the device lookup while holding the timeline lock.
-				var deviceInfo = _deviceInfoReader.GetDeviceInfoAsync(CancellationToken.None).Result;
+				var deviceInfo = await _deviceInfoReader.GetDeviceInfoAsync(cancellationToken).ConfigureAwait(false);
 				var systemEnvironment = SystemEnvironment.CreateCurrent(SystemInfo.Current, deviceInfo);
 
 				// Throws if no schema, or more than one, matches both the name and the version.
@@ -141,7 +140,7 @@ namespace ManicTime.Client
 		{
 			using (await LockTimelineForUpdateAsync(timelineKey, cancellationToken).ConfigureAwait(false))
 			{
-				var deviceInfo = _deviceInfoReader.GetDeviceInfoAsync(CancellationToken.None).Result;
+				var deviceInfo = await _deviceInfoReader.GetDeviceInfoAsync(cancellationToken).ConfigureAwait(false);
 				var systemEnvironment = SystemEnvironment.CreateCurrent(SystemInfo.Current, deviceInfo);
 
 				await _timelineService.DeleteTimelineAsync(timelineKey, reason, systemEnvironment, cancellationToken).ConfigureAwait(false);

@@ -66,8 +66,7 @@ namespace ManicTime.Client
                 var serverKey = server.Id ?? string.Empty;
                 using (await _lock.LockAsync(serverKey, CancellationToken.None).ConfigureAwait(false))
                 {
-                    // The sync tells only LocalToRemote apart, which neither sends a replica's
-                    // private changes nor pulls; Home's RemoteToLocal syncs as Both does.
+                    // A Home server gets no private changes (RemoteToLocal); others sync both ways.
                     var direction = server.ServerType == SettingsServerType.Home
                         ? TimelineSynchronizationDirection.RemoteToLocal
                         : TimelineSynchronizationDirection.Both;
@@ -80,24 +79,35 @@ namespace ManicTime.Client
                         {
                             _statusChangedSubject.OnNext(new TimelineSynchronizationStatusChanged(
                                 server, serverTimeline, TimelineStatusChangeType.Started, null));
-                            var localDatabase = _timelineSynchronizationFactory
-                                .CreateLocal(serverTimeline);
-                            var remoteDatabase = _timelineSynchronizationFactory
-                                .CreateRemote(server, serverTimeline);
-                            var handler = _timelineSynchronizationFactory
-                                .CreateHandler(server, serverTimeline);
+                            Task synchronization;
+                            try
+                            {
+                                var localDatabase = _timelineSynchronizationFactory
+                                    .CreateLocal(serverTimeline);
+                                var remoteDatabase = _timelineSynchronizationFactory
+                                    .CreateRemote(server, serverTimeline);
+                                var handler = _timelineSynchronizationFactory
+                                    .CreateHandler(server, serverTimeline);
 
-                            // Not awaited: the lock is released once all syncs are started, not
-                            // when they finish. Batches hold at most 1000 changes and remote
-                            // locking is off.
-                            _timelineSynchronizationService.SynchronizeAsync(remoteDatabase,
-                                    localDatabase, handler,
-                                    direction,
-                                    1000,
-                                    false,
-                                    _maxChangeIdFilterProvider,
-                                    () => License.Current.SupportsAllFeatures() && continueSync(),
-                                    CancellationToken.None)
+                                // Not awaited: the lock is released once all syncs are started, not
+                                // when they finish. Batches hold at most 1000 changes and remote
+                                // locking is off.
+                                synchronization = _timelineSynchronizationService.SynchronizeAsync(remoteDatabase,
+                                        localDatabase, handler,
+                                        direction,
+                                        1000,
+                                        false,
+                                        _maxChangeIdFilterProvider,
+                                        () => License.Current.SupportsAllFeatures() && continueSync(),
+                                        CancellationToken.None);
+                            }
+                            catch (Exception exc)
+                            {
+                                // A failed setup ends as a failed sync does, so the key is removed.
+                                synchronization = Task.FromException(exc);
+                            }
+
+                            synchronization
                                 .ContinueWith(async t =>
                                 {
                                     try
@@ -136,8 +146,8 @@ namespace ManicTime.Client
             }
             catch (Exception exc)
             {
-                // Errors in setup are logged and swallowed; failures of the started syncs are only
-                // seen through ErrorOccured notifications.
+                // Other errors are logged and swallowed; a timeline's failed setup or sync is only
+                // seen through its ErrorOccured notification.
                 ApplicationLog.WriteError(exc);
             }
         }

@@ -108,7 +108,7 @@ namespace ManicTime.Client
                     if (Equals(states.Local.LastPublicChangeId, states.Remote.LastPublicChangeId))
                     {
                         //public changes equals
-                        if (!states.Local.PrivateChangesExist || synchronizationDirection == TimelineSynchronizationDirection.LocalToRemote)
+                        if (!states.Local.PrivateChangesExist || synchronizationDirection == TimelineSynchronizationDirection.RemoteToLocal)
                         {
                             //no private changes to sync
                             return;
@@ -216,7 +216,7 @@ namespace ManicTime.Client
                         var newRemoteState = newRemoteChanges.TimelineSynchronizationState;
 
                         if (!IsGarbageCollectedChangeIdValid(states.Local.LastPublicChangeId,
-                            states.Remote.LastGarbageCollectedChangeId))
+                            newRemoteState.LastGarbageCollectedChangeId))
                         {
                             throw new TimelineSynchronizationException(
                                 "Remote last garbage collected change ID has moved beyond last local public change ID.");
@@ -263,7 +263,7 @@ namespace ManicTime.Client
                         var newLocalState = localNewChanges.TimelineSynchronizationState;
 
                         if (!IsGarbageCollectedChangeIdValid(states.Remote.LastPublicChangeId,
-                            states.Local.LastGarbageCollectedChangeId))
+                            newLocalState.LastGarbageCollectedChangeId))
                         {
                             throw new TimelineSynchronizationException(
                                 "Local last garbage collected change ID has moved beyond last remote public change ID.");
@@ -299,8 +299,9 @@ namespace ManicTime.Client
                 if (states.Remote?.TimelineKey != null)
                 {
                     // Blocks synchronously because finally cannot await; unlock errors are logged
-                    // inside and do not mask the original exception.
-                    UnlockIfLockedAsync(remote, states.Remote.TimelineKey, remoteLockKey, cancellationToken).Wait(cancellationToken);
+                    // inside and do not mask the original exception. Not cancelled, so a cancelled
+                    // sync still unlocks.
+                    UnlockIfLockedAsync(remote, states.Remote.TimelineKey, remoteLockKey, CancellationToken.None).Wait();
                 }
             }
         }

@@ -85,10 +85,9 @@ namespace ManicTime.Client.ServerCommunication.V3
 				return new HttpAuthenticationResult(HttpAuthenticationStatus.Success, HttpAuthenticationMethods.Ntlm);
 			}
 			var authenticationMethod = GetAuthenticationType(response.Headers);
-			// A 401 whose challenge is still NTLM is reported as success, so the result only
-			// confirms that the server uses NTLM, not that these credentials were accepted.
+			// A 401 whose challenge is still NTLM means these credentials were rejected.
 			return new HttpAuthenticationResult(
-				authenticationMethod == HttpAuthenticationMethods.Ntlm ? HttpAuthenticationStatus.Success : HttpAuthenticationStatus.UnsupportedAuthenticationMethod,
+				authenticationMethod == HttpAuthenticationMethods.Ntlm ? HttpAuthenticationStatus.InvalidCredentials : HttpAuthenticationStatus.UnsupportedAuthenticationMethod,
 				authenticationMethod);
 		}
 

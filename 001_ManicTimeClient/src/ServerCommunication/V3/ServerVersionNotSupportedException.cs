@@ -25,6 +25,13 @@ namespace ManicTime.Client.ServerCommunication.V3
         protected ServerVersionNotSupportedException(SerializationInfo info, StreamingContext context)
             : base(info, context)
         {
+            MinSupportedVersion = (Version)info.GetValue(nameof(MinSupportedVersion), typeof(Version));
+        }
+
+        public override void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            base.GetObjectData(info, context);
+            info.AddValue(nameof(MinSupportedVersion), MinSupportedVersion);
         }
     }
 }

@@ -39,7 +39,7 @@ namespace ManicTime.Client.Storage.Synchronization
             IRemoteTimelineSynchronizationDatabase remote,
             CancellationToken cancellationToken)
         {
-            var deviceEnvironmentId = _deviceInfoReader.GetDeviceInfoAsync(CancellationToken.None).Result.EnvironmentId;
+            var deviceEnvironmentId = (await _deviceInfoReader.GetDeviceInfoAsync(cancellationToken).ConfigureAwait(false)).EnvironmentId;
             // Takes the first cached timeline on this device's environment that the server
             // timeline settings include for device home. Later matches are ignored.
             var timeline = _timelineCache.Timelines.FirstOrDefault(t =>

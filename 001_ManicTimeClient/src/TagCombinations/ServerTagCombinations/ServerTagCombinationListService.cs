@@ -19,7 +19,7 @@ namespace ManicTime.Client.TagCombinations.ServerTagCombinations
 		}
 
 		/// <summary>
-		/// Returns null when no server is set up or sync is paused, NoChanges when the response has
+		/// Returns null when no server is set up, NoChanges when sync is paused or the response has
 		/// no resource, and otherwise the list with its new ETag.
 		/// </summary>
 		public async Task<ServerTagCombinationList> GetTagCombinationListFromServerAsync(string etag, CancellationToken cancellationToken)
@@ -31,7 +31,7 @@ namespace ManicTime.Client.TagCombinations.ServerTagCombinations
 				var server = _globalAppSettings.GetSnapshot().GetServer();
 				if (server?.Url == null || server.IsSyncPaused)
 				{
-					return null;
+					return server?.Url == null ? null : ServerTagCombinationList.NoChanges;
 				}
 
 				using (var httpClient = _serverHttpClientFactory.CreateHttpClient(server.Url, server.Credentials, server.DefaultRequestHeaders))
