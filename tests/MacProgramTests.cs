@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
@@ -41,6 +42,9 @@ namespace Tests
         {
             _data.Dispose();
         }
+
+        [DllImport("macos")]
+        private static extern int macos_standin_live_objects();
 
         private static void WriteState(string name, int pid, string focusedWindowTitle, double secondsSinceLastInput = 0, params string[] notifications)
         {
@@ -103,6 +107,7 @@ namespace Tests
         public async Task ApplicationsInTurnGiveActivitiesTitledFromTheAccessibilityApiOrTheWindowList()
         {
             WriteState("Safari", 501, "Apple");
+            var liveObjects = macos_standin_live_objects();
             using (var container = Program.BuildContainer(_data.SettingsPath))
             {
                 var services = await Program.StartAsync(container, CancellationToken.None);
@@ -110,6 +115,8 @@ namespace Tests
                 WriteState("Terminal", 502, null);
                 await Task.Delay(TimeSpan.FromSeconds(2.5));
                 await Program.StopAsync(services, CancellationToken.None);
+                // Each object that the title lookups got from macOS was released.
+                Assert.Equal(liveObjects, macos_standin_live_objects());
 
                 var applications = (await ReadAsync(container))["CyveTor/Applications"];
                 Assert.Equal(new[] { "Apple", "Terminal window" }, applications.Select(a => a.Activity.NewValues.GetValue<string>("name")));

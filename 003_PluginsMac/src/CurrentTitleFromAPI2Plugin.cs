@@ -36,8 +36,8 @@ namespace Plugins.Mac
                 }
                 finally
                 {
-                    // The window and application elements are released here. The title is not
-                    // released here because the CFString wrapper below takes care of it.
+                    // The window and application elements are released here, the title below once
+                    // the CFString wrapper holds its own reference to it.
                     if (ptrwin != System.IntPtr.Zero)
                     {
                         FoundationFunctions.Release(ptrwin);
@@ -52,6 +52,7 @@ namespace Plugins.Mac
                 {
                     using (var title = new CFString(ptrtitle))
                     {
+                        FoundationFunctions.Release(ptrtitle);
                         return title.ToString();
                     }
                 }

@@ -3,7 +3,7 @@
  * Plugins.Mac.FoundationFunctions calls. It reads the JSON state file named by
  * MACOS_STANDIN_STATE (or by macos_standin_set_state_path). Every returned object is a
  * malloc'd UTF-8 string that CFRelease frees: "app:<pid>", "win:<title>", a title, or the
- * window list as a JSON array.
+ * window list as a JSON array. macos_standin_live_objects counts those not yet released.
  */
 #include <ctype.h>
 #include <fcntl.h>
@@ -317,11 +317,25 @@ static int append_string(struct buffer *b, const char *p)
     return end != NULL;
 }
 
+static int _liveObjects;
+
+int macos_standin_live_objects(void)
+{
+    return __atomic_load_n(&_liveObjects, __ATOMIC_SEQ_CST);
+}
+
+/* Counts an object handed to the caller, who releases it with CFRelease. */
+static void *hand_out(void *object)
+{
+    __atomic_add_fetch(&_liveObjects, 1, __ATOMIC_SEQ_CST);
+    return object;
+}
+
 void *AXUIElementCreateApplication(int pid)
 {
     char *element = malloc(16);
     snprintf(element, 16, "app:%d", pid);
-    return element;
+    return hand_out(element);
 }
 
 /* The frontmost application's element has a focused window when the state has a focusedWindowTitle. */
@@ -339,20 +353,21 @@ int AXUIElementCopyAttributeValue(void *element, void *attribute, void **value)
             char *window = malloc(strlen(title) + 5);
             strcpy(window, "win:");
             strcat(window, title);
-            *value = window;
+            *value = hand_out(window);
         }
         free(title);
         free(state);
     }
     else if (strncmp(e, "win:", 4) == 0 && strcmp(a, "AXTitle") == 0)
     {
-        *value = strdup(e + 4);
+        *value = hand_out(strdup(e + 4));
     }
     return *value ? 0 : kAXErrorNoValue;
 }
 
 void CFRelease(void *object)
 {
+    __atomic_sub_fetch(&_liveObjects, 1, __ATOMIC_SEQ_CST);
     free(object);
 }
 
@@ -383,7 +398,7 @@ void *CGWindowListCopyWindowInfo(uint32_t option, uint32_t relativeToWindow)
     }
     append_text(&list, "]");
     free(state);
-    return list.text;
+    return hand_out(list.text);
 }
 
 /* secondsSinceLastInput is as of the file's last write, so an untouched file means growing idle time. */

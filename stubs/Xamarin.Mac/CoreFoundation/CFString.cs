@@ -1,21 +1,19 @@
 // Stand-in for the macOS SDK (CoreFoundation.CFString).
 using System;
 using System.Runtime.InteropServices;
-using StandIn;
 
 namespace CoreFoundation
 {
     /// <summary>
-    /// Takes ownership of a UTF-8 string handle from the C stand-in and releases it on Dispose.
+    /// Reads a UTF-8 string handle from the C stand-in. As in the SDK, the wrapper does not take
+    /// over the caller's reference, so the caller still releases the handle.
     /// </summary>
     public class CFString : IDisposable
     {
         private readonly string _value;
-        private IntPtr _handle;
 
         public CFString(IntPtr handle)
         {
-            _handle = handle;
             _value = Marshal.PtrToStringUTF8(handle);
         }
 
@@ -24,13 +22,11 @@ namespace CoreFoundation
             return _value;
         }
 
+        /// <summary>
+        /// The value was copied at construction, so there is no reference of its own to release.
+        /// </summary>
         public void Dispose()
         {
-            if (_handle != IntPtr.Zero)
-            {
-                StandInState.CFRelease(_handle);
-                _handle = IntPtr.Zero;
-            }
         }
     }
 }

@@ -44,9 +44,6 @@ namespace StandIn
         }
 
         [DllImport(Library)]
-        public static extern void CFRelease(IntPtr handle);
-
-        [DllImport(Library)]
         private static extern void macos_standin_set_state_path([MarshalAs(UnmanagedType.LPUTF8Str)] string path);
 
         /// <summary>
