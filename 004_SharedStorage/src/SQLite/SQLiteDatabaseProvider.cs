@@ -52,7 +52,15 @@ namespace Shared.Storage.SQLite
             {
                 var connection = _databaseProvider.CreateConnection(connectionString);
 
-                connection.Open();
+                try
+                {
+                    connection.Open();
+                }
+                catch
+                {
+                    connection.Dispose();
+                    throw;
+                }
 
                 return connection;
             }, ct), c => c.Dispose());
