@@ -29,9 +29,15 @@ namespace ManicTime.Client.TagCombinations.ServerTagCombinations
 			using (Profiler.NewTask("TagCombinationListService.GetTagCombinationListFromServer"))
 			{
 				var server = _globalAppSettings.GetSnapshot().GetServer();
-				if (server?.Url == null || server.IsSyncPaused)
+				if (server?.Url == null)
 				{
-					return server?.Url == null ? null : ServerTagCombinationList.NoChanges;
+					return null;
+				}
+
+				// A paused server keeps the stored list.
+				if (server.IsSyncPaused)
+				{
+					return ServerTagCombinationList.NoChanges;
 				}
 
 				using (var httpClient = _serverHttpClientFactory.CreateHttpClient(server.Url, server.Credentials, server.DefaultRequestHeaders))
