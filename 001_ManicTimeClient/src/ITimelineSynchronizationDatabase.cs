@@ -16,7 +16,7 @@ namespace ManicTime.Client
         /// <summary>
         /// Returns at most maxChangeCount public changes after the given change id.
         /// </summary>
-        Task<TimelineSynchroniationChanges> GetNewPublicChangesAsync(
+        Task<TimelineSynchronizationChanges> GetNewPublicChangesAsync(
             string timelineKey,
             RandomSequence afterChangeId,
             int maxChangeCount,

@@ -89,7 +89,7 @@ namespace ManicTime.Client
 		/// Returns null instead of throwing when the store reports a concurrency conflict, so the
 		/// caller can retry later.
 		/// </summary>
-		public async Task<TimelineSynchroniationChanges> GetNewPublicChangesAsync(string timelineKey, RandomSequence afterChangeId, int maxChangeCount, CancellationToken cancellationToken)
+		public async Task<TimelineSynchronizationChanges> GetNewPublicChangesAsync(string timelineKey, RandomSequence afterChangeId, int maxChangeCount, CancellationToken cancellationToken)
 		{
 			try
 			{
@@ -97,7 +97,7 @@ namespace ManicTime.Client
 
 				var timelineSyncState = await CreateTimelineSynchronizationStateAsync(changes.Timeline, cancellationToken).ConfigureAwait(false);
 
-				return new TimelineSynchroniationChanges(timelineSyncState, changes.Changes);
+				return new TimelineSynchronizationChanges(timelineSyncState, changes.Changes);
 			}
 			catch (DBConcurrencyException)
 			{

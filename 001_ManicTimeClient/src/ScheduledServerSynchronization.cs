@@ -10,7 +10,7 @@ namespace ManicTime.Client
 	public class ScheduledServerSynchronization
 	{
 		private readonly Stopwatch _syncTimer;
-		public readonly TimeSpan _nextSyncTime;
+		private readonly TimeSpan _nextSyncTime;
 
 		public string ServerId { get; }
 

@@ -132,7 +132,7 @@ namespace ManicTime.Client
                                             // The key must be removed on both success and failure,
                                             // or WaitForSynchronizationToCompleteAsync would never
                                             // return and the timeline would never sync again.
-                                            _updatingTimelines.TryRemove(serverTimelineUniqueKey, out bool removed);
+                                            _updatingTimelines.TryRemove(serverTimelineUniqueKey, out _);
                                         }
                                     }
                                     catch (OperationCanceledException)

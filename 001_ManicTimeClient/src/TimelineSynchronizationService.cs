@@ -306,7 +306,7 @@ namespace ManicTime.Client
             }
         }
 
-        private async Task UnlockIfLockedAsync(IRemoteTimelineSynchronizationDatabase service, string timelineKey, string lockKey, CancellationToken cancellationToken)
+        private async Task UnlockIfLockedAsync(IRemoteTimelineSynchronizationDatabase remote, string timelineKey, string lockKey, CancellationToken cancellationToken)
         {
             // No key means no lock was ever taken during this sync.
             if (lockKey == null)
@@ -316,7 +316,7 @@ namespace ManicTime.Client
 
             try
             {
-                await service.UnlockPublicIfLockedAsync(timelineKey, lockKey, cancellationToken);
+                await remote.UnlockPublicIfLockedAsync(timelineKey, lockKey, cancellationToken);
             }
             catch (Exception e)
             {
@@ -330,11 +330,11 @@ namespace ManicTime.Client
         /// 10 with collected 8 or 10 passes, collected 12 fails.
         /// </summary>
         private bool IsGarbageCollectedChangeIdValid(RandomSequence targetLastChangeId,
-            RandomSequence sourceLastLocalGarbageCollectedChangeId)
+            RandomSequence sourceLastGarbageCollectedChangeId)
         {
-            return targetLastChangeId == null || sourceLastLocalGarbageCollectedChangeId == null ||
-                   Equals(sourceLastLocalGarbageCollectedChangeId, targetLastChangeId) ||
-                   sourceLastLocalGarbageCollectedChangeId.Sequence < targetLastChangeId.Sequence;
+            return targetLastChangeId == null || sourceLastGarbageCollectedChangeId == null ||
+                   Equals(sourceLastGarbageCollectedChangeId, targetLastChangeId) ||
+                   sourceLastGarbageCollectedChangeId.Sequence < targetLastChangeId.Sequence;
         }
     }
 }

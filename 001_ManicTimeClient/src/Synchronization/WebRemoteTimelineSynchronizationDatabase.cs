@@ -112,7 +112,7 @@ namespace ManicTime.Client.Synchronization
 		}
 
 		// Synchronization
-		public async Task<TimelineSynchroniationChanges> GetNewPublicChangesAsync(string timelineKey, RandomSequence afterChangeId, int maxChangeCount, CancellationToken cancellationToken)
+		public async Task<TimelineSynchronizationChanges> GetNewPublicChangesAsync(string timelineKey, RandomSequence afterChangeId, int maxChangeCount, CancellationToken cancellationToken)
 		{
 			cancellationToken.ThrowIfCancellationRequested();
 
@@ -123,7 +123,7 @@ namespace ManicTime.Client.Synchronization
 
 				return timelineResource == null
 					? null
-					: new TimelineSynchroniationChanges(
+					: new TimelineSynchronizationChanges(
 						CreateTimelineSynchronizationState(timelineResource),
 						timelineResource.Changes.Select(c => c.CreateChange()).ToArray());
 			}

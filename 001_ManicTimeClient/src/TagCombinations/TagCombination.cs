@@ -70,7 +70,7 @@ namespace ManicTime.Client.TagCombinations
 
         public async System.Threading.Tasks.Task<TagCombinationList[]> RefreshCacheIfStaleAsync(TimeSpan maxAge, System.Threading.CancellationToken cancellationToken)
         {
-            TagCombinationList[] rv;
+            TagCombinationList[] loadedLists;
             TagCombinationList[] cachedBefore;
             lock (_syncRoot)
             {
@@ -86,7 +86,7 @@ namespace ManicTime.Client.TagCombinations
 
             // Read outside the lock so saves and other readers are not blocked during the database
             // call.
-            rv = await _tagCombinationListDatabase.GetAllTagCombinationListsAsync(cancellationToken)
+            loadedLists = await _tagCombinationListDatabase.GetAllTagCombinationListsAsync(cancellationToken)
                 .ConfigureAwait(false);
             lock (_syncRoot)
             {
@@ -97,9 +97,9 @@ namespace ManicTime.Client.TagCombinations
                     return TagCombinationLists;
                 }
 
-                foreach (var x in _cacheManager.UpdateList(cachedBefore, rv))
+                foreach (var update in _cacheManager.UpdateList(cachedBefore, loadedLists))
                 {
-                    OnCachedUpdated(x);
+                    OnCachedUpdated(update);
                 }
 
                 return TagCombinationLists;

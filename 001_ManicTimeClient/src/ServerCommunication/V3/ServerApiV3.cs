@@ -305,17 +305,17 @@ namespace ManicTime.Client.ServerCommunication.V3
 				}
 			}
 
-			var resource = await GetTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
-			if (resource.Resource == null)
+			var response = await GetTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+			if (response.Resource == null)
 			{
 				throw new InvalidOperationException("Timeline not found: " + timelineKey);
 			}
-			var changesUrl = resource.Resource.Links.Url("manictime/getchanges");
+			var changesUrl = response.Resource.Links.Url("manictime/getchanges");
 			if (changesUrl == null)
 			{
 				throw new InvalidOperationException($"Timeline '{timelineKey}' does not contain get changes link.");
 			}
-			return await GetChangesFromUrlAsync(resource.Resource.Links.Url("manictime/getchanges"), afterChangeId, maxChangeCount, cancellationToken)
+			return await GetChangesFromUrlAsync(changesUrl, afterChangeId, maxChangeCount, cancellationToken)
 				.ConfigureAwait(false);
 		}
 
@@ -341,12 +341,12 @@ namespace ManicTime.Client.ServerCommunication.V3
 				}
 			}
 
-			var resource = await GetTimelineAsync(timelineKey, cancellationToken);
-			if (resource.Resource == null)
+			var response = await GetTimelineAsync(timelineKey, cancellationToken);
+			if (response.Resource == null)
 			{
 				throw new InvalidOperationException("Timeline not found: " + timelineKey);
 			}
-			var changesUrl = resource.Resource.Links.Url("manictime/addchanges");
+			var changesUrl = response.Resource.Links.Url("manictime/addchanges");
 			if (changesUrl == null)
 			{
 				throw new InvalidOperationException($"Timeline '{timelineKey}' does not contain add changes link.");

@@ -26,14 +26,14 @@ namespace ManicTime.Client.Storage.SslCertificates
                 .SetId(c => c.CertificateThumbprint, false)
                 .DisableSequence()
                 .SetComputedTimestamp(c => c.Timestamp, t => RandomSequence.Parse(t).Next().Format())
-                .DoNotSerialize(t => t.Timestamp)
+                .DoNotSerialize(c => c.Timestamp)
                 .SetUpdatedUtcTime(c => c.UpdatedUtcTime, false)
-                .SetUpdateDocumentMetadata((ct, dm) =>
+                .SetUpdateDocumentMetadata((c, dm) =>
                 {
-                    ct.CertificateThumbprint = dm.Id;
-                    ct.Timestamp = dm.Timestamp;
-                    ct.UpdatedUtcTime = dm.UpdatedUtcTime;
-                    return ct;
+                    c.CertificateThumbprint = dm.Id;
+                    c.Timestamp = dm.Timestamp;
+                    c.UpdatedUtcTime = dm.UpdatedUtcTime;
+                    return c;
                 }));
         }
 

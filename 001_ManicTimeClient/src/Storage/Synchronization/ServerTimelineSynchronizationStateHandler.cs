@@ -64,16 +64,16 @@ namespace ManicTime.Client.Storage.Synchronization
                 .EnvironmentId;
             // Only timelines from another environment are looked at, so this device's own
             // timelines are never taken as the replica.
-            var deviceTimeline = _timelineCache.Timelines
+            var replicaTimeline = _timelineCache.Timelines
                                                .FirstOrDefault(t => t.EnvironmentId != deviceEnvironmentId
                                                                     && TimelineExtensions.IsIncludedByServerTimeline(t, TimelineHome.Server, _settingsServerTimeline));
-            var localState = deviceTimeline == null ? null : await local.GetTimelineStateAsync(deviceTimeline.TimelineKey, cancellationToken).ConfigureAwait(false);
+            var localState = replicaTimeline == null ? null : await local.GetTimelineStateAsync(replicaTimeline.TimelineKey, cancellationToken).ConfigureAwait(false);
 
             // A replica whose key differs from the master's is stale, for example after the server
             // timeline was recreated. It is deleted so that a new one is built below.
             if (localState != null && localState.TimelineKey != remoteState.TimelineKey)
             {
-                await local.DeleteTimelineAsync(deviceTimeline.TimelineKey, "Timeline key changed", cancellationToken).ConfigureAwait(false);
+                await local.DeleteTimelineAsync(replicaTimeline.TimelineKey, "Timeline key changed", cancellationToken).ConfigureAwait(false);
                 localState = null;
             }
 

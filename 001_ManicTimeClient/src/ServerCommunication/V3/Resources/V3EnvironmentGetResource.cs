@@ -14,17 +14,17 @@ namespace ManicTime.Client.ServerCommunication.V3.Resources
         public V3EnvironmentResource Environment { get; set; }
 
         /// <summary>
-        /// Throws on a null t. TimeStamp holds the timestamp's ToString text, so its format follows
-        /// that type.
+        /// Throws on a null timelineEnvironment. TimeStamp holds the timestamp's ToString text, so its
+        /// format follows that type.
         /// </summary>
-        public static V3EnvironmentGetResource Create(TimelineEnvironment t)
+        public static V3EnvironmentGetResource Create(TimelineEnvironment timelineEnvironment)
         {
             return new V3EnvironmentGetResource
             {
-                DeviceDisplayName = t.DeviceDisplayName,
-                UpdatedUtcTime = t.UpdatedUtcTime,
-                TimeStamp = t.Timestamp.ToString(),
-                Environment = V3EnvironmentResource.Create(t.Environment),
+                DeviceDisplayName = timelineEnvironment.DeviceDisplayName,
+                UpdatedUtcTime = timelineEnvironment.UpdatedUtcTime,
+                TimeStamp = timelineEnvironment.Timestamp.ToString(),
+                Environment = V3EnvironmentResource.Create(timelineEnvironment.Environment),
             };
         }
     }

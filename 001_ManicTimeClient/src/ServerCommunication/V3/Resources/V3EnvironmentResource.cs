@@ -20,19 +20,19 @@ namespace ManicTime.Client.ServerCommunication.V3.Resources
 
         /// <summary>
         /// Field-by-field copy of a SystemEnvironment. Unlike the change and schema factories, a
-        /// null e throws instead of giving null.
+        /// null environment throws instead of giving null.
         /// </summary>
-        public static V3EnvironmentResource Create(SystemEnvironment e)
+        public static V3EnvironmentResource Create(SystemEnvironment environment)
         {
             return new V3EnvironmentResource
             {
-                Application = e.Application,
-                DeviceAddress = e.DeviceAddress,
-                DeviceName = e.DeviceName,
-                DeviceSystemName = e.DeviceSystemName,
-                DotNet = e.DotNet,
-                EnvironmentId = e.EnvironmentId,
-                OperatingSystem = e.OperatingSystem,
+                Application = environment.Application,
+                DeviceAddress = environment.DeviceAddress,
+                DeviceName = environment.DeviceName,
+                DeviceSystemName = environment.DeviceSystemName,
+                DotNet = environment.DotNet,
+                EnvironmentId = environment.EnvironmentId,
+                OperatingSystem = environment.OperatingSystem,
             };
         }
     }

@@ -5,12 +5,12 @@ namespace ManicTime.Client
 	/// <summary>
 	/// Pairs the timeline state with the batch of changes read at the same time.
 	/// </summary>
-	public class TimelineSynchroniationChanges
+	public class TimelineSynchronizationChanges
 	{
 		public TimelineSynchronizationState TimelineSynchronizationState { get; }
 		public Change[] Changes { get; }
 
-		public TimelineSynchroniationChanges(TimelineSynchronizationState timelineSynchronizationState, Change[] changes)
+		public TimelineSynchronizationChanges(TimelineSynchronizationState timelineSynchronizationState, Change[] changes)
 		{
 			TimelineSynchronizationState = timelineSynchronizationState;
 			Changes = changes;
