@@ -52,7 +52,7 @@ namespace ManicTime.Client.Tracker.Storage.LocalStoreWriting
             }
         }
 
-        private void OnLocalStoreCommited(LocalStoreCommit subject)
+        private void OnLocalStoreCommited(LocalStoreCommit commit)
         {
             lock (_syncRoot)
             {

@@ -37,7 +37,7 @@ namespace Plugins.Mac
             kCGWindowListExcludeDesktopElements = 16
         }
 
-        public enum kCGEventSourceState : int
+        public enum CGEventSourceStateID : int
         {
             kCGEventSourceStateCombinedSessionState = 0
         }
@@ -75,7 +75,7 @@ namespace Plugins.Mac
         public static extern IntPtr CGWindowListCopyWindowInfo(WindowListOption option, uint relativeToWindow);
 
         [DllImport(ApplicationServicesLibrary)]
-        public static extern double CGEventSourceSecondsSinceLastEventType(kCGEventSourceState state, uint eventType);
+        public static extern double CGEventSourceSecondsSinceLastEventType(CGEventSourceStateID state, uint eventType);
 
         [DllImport(CoreFoundationLibrary)]
         private static extern void CFRelease(IntPtr handle);

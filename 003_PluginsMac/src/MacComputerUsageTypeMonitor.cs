@@ -30,7 +30,7 @@ namespace Plugins.Mac
 
             NSWorkspace.SharedWorkspace.NotificationCenter.AddObserver(new NSString("NSWorkspaceScreensDidSleepNotification"), (note) =>
             {
-                OnScreenWillSleep(note);
+                OnScreensDidSleep(note);
             });
 
             // Lock and unlock are distributed notifications, so they have to be observed on the
@@ -70,7 +70,7 @@ namespace Plugins.Mac
         /// This handler receives the screens-did-sleep notification, so the screen is already
         /// asleep when it runs.
         /// </summary>
-        private void OnScreenWillSleep(NSNotification notification)
+        private void OnScreensDidSleep(NSNotification notification)
         {
             ApplicationLog.WriteInfo("OnWillSleep");
 

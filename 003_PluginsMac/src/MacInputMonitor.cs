@@ -20,10 +20,7 @@ namespace Plugins.Mac
         /// The minimum over every input type gives the time since the most recent input of any
         /// kind.
         /// </summary>
-        private static InputType[] _inputTypes = ((InputType[])Enum
-            .GetValues(typeof(InputType)))
-            .Cast<InputType>()
-            .ToArray();
+        private static InputType[] _inputTypes = Enum.GetValues<InputType>();
 
         #endregion
 
@@ -32,7 +29,7 @@ namespace Plugins.Mac
         public int GetLastInputHash()
         {
             var sinceLastEvent = _inputTypes.Min(inputType => CGEventSourceSecondsSinceLastEventType(
-                kCGEventSourceState.kCGEventSourceStateCombinedSessionState, (uint)inputType));
+                CGEventSourceStateID.kCGEventSourceStateCombinedSessionState, (uint)inputType));
 
             // For example, if the last event was 30 seconds ago at 10:00:30, the last input time
             // is 10:00:00.

@@ -10,17 +10,17 @@ namespace Plugins.Mac
         /// </summary>
         public static string Stringify(this NSDictionary dictionary, int level = 0)
         {
-            var sb = "";
+            var text = "";
 
             if (dictionary != null)
             {
                 foreach (var item in dictionary)
                 {
-                    sb += string.Format("{0}:{1}\n", item.Key.ToString(), item.Value.ToString());
+                    text += string.Format("{0}:{1}\n", item.Key.ToString(), item.Value.ToString());
                 }
             }
 
-            return sb;
+            return text;
         }
     }
 }
