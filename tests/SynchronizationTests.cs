@@ -365,10 +365,10 @@ namespace Tests
             using (var container = data.BuildClientContainer())
             {
                 var service = container.Resolve<ITimelineService>();
-                var timeline = await service.AddChangesAsync(await CreateReplicaOfDeviceTimelineAsync(container), Groups(null, 3), null, null, true, None);
+                await service.AddChangesAsync(await CreateReplicaOfDeviceTimelineAsync(container), Groups(null, 3), null, null, true, None);
 
                 await SyncAsync(container, new MaxChangeIdFilter(2));
-                timeline = await service.GetTimelineAsync("apps", None);
+                var timeline = await service.GetTimelineAsync("apps", None);
                 Assert.Equal(2, timeline.PublicChangeLog.CommitedRange.To.Sequence);
                 Assert.Equal(3, timeline.PrivateChangeLog.CommitedRange.To.Sequence);
 

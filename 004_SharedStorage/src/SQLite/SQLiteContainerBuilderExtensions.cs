@@ -29,7 +29,7 @@ namespace Shared.Storage.SQLite
             {
                 // Scans every loaded, non-dynamic assembly for a concrete ISQLiteDatabaseProvider;
                 // the platform assembly must be loaded before this runs.
-                var providerType = AppDomain.CurrentDomain.GetAssemblies()
+                var providerTypes = AppDomain.CurrentDomain.GetAssemblies()
                     .Where(a => !a.IsDynamic)
                     .SelectMany(a => a.GetTypes())
                     .Where(t => t.IsClass && !t.IsAbstract && t.ImplementsInterface<ISQLiteDatabaseProvider>())
@@ -37,15 +37,15 @@ namespace Shared.Storage.SQLite
 
                 // Exactly one implementation is required; none or several stop startup with the
                 // found type names listed.
-                if (providerType.Length == 0)
+                if (providerTypes.Length == 0)
                     throw new InvalidOperationException("Platform specific SQLite provider not found");
 
-                if (providerType.Length > 1)
+                if (providerTypes.Length > 1)
                     throw new InvalidOperationException(string.Format(
                         "Multiple platform specific SQLite providers found: {0}",
-                        string.Join(", ", providerType.Select(t => t.FullName))));
+                        string.Join(", ", providerTypes.Select(t => t.FullName))));
 
-                builder.RegisterType(providerType.Single()).As<ISQLiteDatabaseProvider>().SingleInstance();
+                builder.RegisterType(providerTypes.Single()).As<ISQLiteDatabaseProvider>().SingleInstance();
 
                 builder.RegisterType<SQLiteDatabaseProvider>().SingleInstance();
                 builder.RegisterType<SQLiteDatabaseUpdateProviderFactory>().SingleInstance();

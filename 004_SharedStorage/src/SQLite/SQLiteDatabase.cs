@@ -29,16 +29,12 @@ namespace Shared.Storage.SQLite
         /// </summary>
         async Task<IDatabaseConnection> ISqlDatabase.OpenConnectionAsync(CancellationToken cancellationToken)
         {
-            var result = await OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
-
-            return result;
+            return await OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
         }
 
         async Task<IDatabaseTransaction> ISqlDatabase.StartTransactionAsync(CancellationToken cancellationToken)
         {
-            var result = await StartTransactionAsync(cancellationToken).ConfigureAwait(false);
-
-            return result;
+            return await StartTransactionAsync(cancellationToken).ConfigureAwait(false);
         }
 
         public async Task<DatabaseConnection> OpenConnectionAsync(CancellationToken cancellationToken)

@@ -99,7 +99,7 @@ namespace Shared.Storage.Timelines
 
         private static IEnumerable<(string Sql, DbQueryParameter[] Parameters)> GetIndexStatements(string indexName, IndexedChange change)
         {
-            var entity = new[]
+            var entityParameters = new[]
             {
                 DbQueryParameter.Create("EntityType", change.EntityType),
                 DbQueryParameter.Create("EntityId", change.EntityId),
@@ -112,22 +112,22 @@ namespace Shared.Storage.Timelines
                 if (change.ChangeType == ChangeType.Delete || oldKey != null)
                 {
                     yield return ("delete from IndexEntityKey where ChangeLogKey = @ChangeLogKey and EntityType = @EntityType and EntityKey = @EntityKey",
-                        entity.Append(DbQueryParameter.Create("EntityKey", change.ChangeType == ChangeType.Delete ? change.EntityKey : oldKey)).ToArray());
+                        entityParameters.Append(DbQueryParameter.Create("EntityKey", change.ChangeType == ChangeType.Delete ? change.EntityKey : oldKey)).ToArray());
                 }
 
                 if (change.ChangeType != ChangeType.Delete && change.EntityKey != null)
                 {
                     yield return ("insert or replace into IndexEntityKey(ChangeLogKey, EntityType, EntityKey, EntityId) values(@ChangeLogKey, @EntityType, @EntityKey, @EntityId)",
-                        entity.Append(DbQueryParameter.Create("EntityKey", change.EntityKey)).ToArray());
+                        entityParameters.Append(DbQueryParameter.Create("EntityKey", change.EntityKey)).ToArray());
                 }
             }
             else if (indexName == ChangeLogEntityChangeByEntityIdIndex.Name)
             {
-                yield return ("insert or replace into IndexEntityChangeByEntityId(ChangeLogKey, EntityId, ChangeId) values(@ChangeLogKey, @EntityId, @ChangeId)", entity);
+                yield return ("insert or replace into IndexEntityChangeByEntityId(ChangeLogKey, EntityId, ChangeId) values(@ChangeLogKey, @EntityId, @ChangeId)", entityParameters);
             }
             else if (indexName == ChangeLogEntityChangeByEntityTypeAndIdIndex.Name)
             {
-                yield return ("insert or replace into IndexEntityChangeByEntityTypeAndId(ChangeLogKey, EntityType, EntityId, ChangeId) values(@ChangeLogKey, @EntityType, @EntityId, @ChangeId)", entity);
+                yield return ("insert or replace into IndexEntityChangeByEntityTypeAndId(ChangeLogKey, EntityType, EntityId, ChangeId) values(@ChangeLogKey, @EntityType, @EntityId, @ChangeId)", entityParameters);
             }
             else if (indexName == ChangeLogEntityReferenceCountIndex.Name)
             {

@@ -10,9 +10,9 @@ namespace Oblatix.ManicTime.Shared.SystemInformation
     {
         private SystemInfo()
         {
-            var entryAssembly = Assembly.GetEntryAssembly()?.GetName();
-            ApplicationName = entryAssembly?.Name ?? "Tracker";
-            ApplicationVersion = entryAssembly?.Version ?? new Version(0, 0, 0, 0);
+            var entryAssemblyName = Assembly.GetEntryAssembly()?.GetName();
+            ApplicationName = entryAssemblyName?.Name ?? "Tracker";
+            ApplicationVersion = entryAssemblyName?.Version ?? new Version(0, 0, 0, 0);
         }
 
         public static SystemInfo Current { get; } = new SystemInfo();

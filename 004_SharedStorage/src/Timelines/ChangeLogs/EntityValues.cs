@@ -56,7 +56,7 @@ namespace Shared.Storage.Timelines.ChangeLogs
                 return this;
             }
 
-            var result = new Dictionary<string, object>(_values.ToDictionary(kv => kv.Key, kv => (object)kv.Value));
+            var result = _values.ToDictionary(kv => kv.Key, kv => (object)kv.Value);
             foreach (var kv in values)
             {
                 result[kv.Key] = kv.Value;

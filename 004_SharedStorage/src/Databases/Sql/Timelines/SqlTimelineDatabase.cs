@@ -428,8 +428,8 @@ namespace Shared.Storage.Databases.Sql.Timelines
             for (var i = 0; i < changes.Length; i++)
             {
                 after = after?.Next() ?? RandomSequence.Create(1);
-                var c = changes[i];
-                result[i] = new Change(after, c.ChangeType, c.EntityType, c.EntityId, c.OldValues, c.NewValues, c.IsPrivate, c.CreatedUtcTime);
+                var change = changes[i];
+                result[i] = new Change(after, change.ChangeType, change.EntityType, change.EntityId, change.OldValues, change.NewValues, change.IsPrivate, change.CreatedUtcTime);
             }
 
             return result;
